@@ -1,0 +1,475 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Drawing.Text;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Web;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+
+namespace EvreBex
+{
+    // Borderless window hosting the app UI.
+    internal partial class ShellForm : Form
+    {
+        /// <summary>
+        /// Runs one command sent by the page, chosen by "cmd". An unknown or missing cmd does
+        /// nothing. Any exception, including one from an awaited call, is caught below, so the page
+        /// never gets a failure back.
+        /// </summary>
+        private async Task HandleJson(Dictionary<string, object> msg)
+        {
+            try
+            {
+                switch (Json.Str(msg, "cmd"))
+                {
+                    case "drag":
+                        // Mouse capture is released first so Windows can take the mouse and start
+                        // its own move loop.
+                        ReleaseCapture();
+                        // Posing as a press on the title bar lets a borderless window be dragged
+                        // by the system like a normal one.
+                        SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero);
+                        break;
+                    case "minimize":
+                        WindowState = FormWindowState.Minimized;
+                        break;
+                    case "maximize":
+                        WindowState = WindowState == FormWindowState.Maximized
+                            ? FormWindowState.Normal : FormWindowState.Maximized;
+                        break;
+                    case "resize":
+                        // A maximized or minimized window has no edges to drag, so resizing only
+                        // works in the normal state.
+                        if (WindowState != FormWindowState.Normal) break;
+                        // A missing edge becomes "" because a Dictionary lookup with a null key
+                        // throws.
+                        var edge = Json.Str(msg, "edge") ?? "";
+                        // An edge name not in HitTests is ignored.
+                        if (HitTests.TryGetValue(edge, out var hit))
+                        {
+                            ReleaseCapture();
+                            SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)hit, IntPtr.Zero);
+                        }
+                        break;
+                    case "close":
+                        Close();
+                        break;
+                    case "closeAnyway":
+                        // The flag is set before Close so it is already true when closing runs.
+                        closeConfirmed = true;
+                        Close();
+                        break;
+                    case "login":
+                    case "register":
+                        // Login and register take the same path; only the cmd value tells them
+                        // apart.
+                        await SignIn(Json.Str(msg, "cmd") == "register",
+                            Json.Str(msg, "username"), Json.Str(msg, "password"));
+                        break;
+                    case "logout":
+                        await SignOut();
+                        break;
+                    case "pickFolder":
+                        PickFolder();
+                        break;
+                    case "openData":
+                        // The folder is created first so Explorer opens it even on a fresh
+                        // install. This does nothing if the folder already exists.
+                        Directory.CreateDirectory(Config.DataDir);
+                        System.Diagnostics.Process.Start("explorer.exe", Config.DataDir);
+                        break;
+                    case "copyBugNumber":
+                        var copyNo = (Json.Str(msg, "id") ?? "").Trim();
+                        // Only 1 to 11 digits are accepted, after trimming. For example, " 4821 "
+                        // is copied as "#4821". Empty or non-digit input is silently ignored.
+                        if (copyNo.Length > 0 && copyNo.Length < 12 && copyNo.All(char.IsDigit))
+                        {
+                            Clipboard.SetText("#" + copyNo);
+                            Toast("good", "#" + copyNo + " copied", "Paste it to the support team on Discord.");
+                        }
+                        break;
+                    case "openDiscord":
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(DiscordInvite) { UseShellExecute = true });
+                        break;
+                    case "appLink":
+                        var appLink = Json.Str(msg, "link") ?? "";
+                        if (signedIn && appLink.StartsWith("evrebex://", StringComparison.OrdinalIgnoreCase)
+                            && appLink.Length < 120)
+                            await HandleLinkText(appLink);
+                        break;
+                    case "unreadBadge":
+                        // A missing or non-numeric n makes TryParse set serverUnread to 0. The
+                        // badge is the server count plus unseen chat messages, e.g. 3 + 2 shows 5.
+                        int.TryParse(Json.Str(msg, "n"), out serverUnread);
+                        Taskbar.SetCount(Handle, serverUnread + unseenInChat);
+                        break;
+                    case "msgSound":
+                        var y = msg;
+                        // Only the text "true" in any case counts as open; a missing value counts
+                        // as closed.
+                        var open = string.Equals(Json.Str(y, "open"), "true", StringComparison.OrdinalIgnoreCase);
+                        // The sound is skipped only when the chat is open and the window is active
+                        // and not minimized, that is, when the message is already in view.
+                        if (settings.MessageSound && !(open && active && WindowState != FormWindowState.Minimized))
+                        {
+                            // The pre-increment makes the badge include this message.
+                            if (open) Taskbar.SetCount(Handle, serverUnread + (++unseenInChat));
+                            PlaySound("message", false);
+                        }
+                        break;
+                    case "messageSound":
+                        settings.MessageSound = Json.Bool(msg, "on");
+                        settings.Save();
+                        State(new Dictionary<string, object> { ["messageSound"] = settings.MessageSound });
+                        break;
+                    case "voteSound":
+                        if (settings.VoteSound) PlaySound("vote", false);
+                        break;
+                    case "soundVolume":
+                        var sv = msg;
+                        if (int.TryParse(Json.Str(sv, "v"), out var soundVolumePct))
+                        {
+                            // Clamped to 0..100, so 150 is stored as 100 and -5 as 0. A
+                            // non-numeric value changes nothing.
+                            settings.SoundVolume = Math.Max(0, Math.Min(100, soundVolumePct));
+                            settings.Save();
+                            State(new Dictionary<string, object> { ["soundVolume"] = settings.SoundVolume });
+                            // The test sound plays after the save, so it uses the new volume.
+                            if (Json.Bool(sv, "test")) PlaySound("message", true);
+                        }
+                        break;
+                    case "voteNotify":
+                        // Only when the launcher isn't already in view.
+                        if (!settings.VoteNotify || (active && WindowState != FormWindowState.Minimized && Visible))
+                            break;
+                        var leader = (Json.Str(msg, "leader") ?? "").Trim();
+                        // A balloon shown for 10000 ms. An empty or missing leader gives the
+                        // generic wording.
+                        tray.ShowBalloonTip(10000, "Vote for the map", (leader.Length > 0
+                            ? leader + " picked the maps."
+                            : "Your group's vote started.") + " Open the launcher to vote.", ToolTipIcon.Info);
+                        break;
+                    case "voteNotifySetting":
+                        settings.VoteNotify = Json.Bool(msg, "on");
+                        settings.Save();
+                        State(new Dictionary<string, object> { ["voteNotify"] = settings.VoteNotify });
+                        break;
+                    case "theme":
+                        var tv = msg;
+                        // Any theme not in Settings.Themes, or none at all, falls back to "red".
+                        settings.Theme = Settings.Themes.Contains(Json.Str(tv, "v")) ? Json.Str(tv, "v") : "red";
+                        settings.Save();
+                        Overlay.SetTheme(settings.Theme);
+                        // The overlay may not exist; the theme is still kept for when it does.
+                        if (overlay != null) overlay.Push(false);
+                        break;
+                    case "recentEmojis":
+                        var emojiList = Json.Str(msg, "list") ?? "";
+                        // Capped at 400 characters before comparing.
+                        if (emojiList.Length > 400) emojiList = emojiList.Substring(0, 400);
+                        // Nothing is saved when the list has not changed. A null stored value
+                        // compares as "".
+                        if (emojiList == (settings.RecentEmojis ?? "")) break;
+                        settings.RecentEmojis = emojiList;
+                        settings.Save();
+                        break;
+                    case "voteSoundSetting":
+                        settings.VoteSound = Json.Bool(msg, "on");
+                        settings.Save();
+                        State(new Dictionary<string, object> { ["voteSound"] = settings.VoteSound });
+                        break;
+                    case "shareProfile":
+                    case "copyProfileLink":
+                        var profileName = Json.Str(msg, "name") ?? "";
+                        // Only 1 to 32 word characters or hyphens are allowed, so the name cannot
+                        // add a path, query or scheme to the link.
+                        if (!Regex.IsMatch(profileName, "^[\\w-]{1,32}$")) break;
+                        Clipboard.SetText("https://game-site.example/u/" + profileName);
+                        Toast("good", "Profile link copied", "game-site.example/u/" + profileName);
+                        if (Json.Str(msg, "cmd") == "shareProfile")
+                        {
+                            // Opening Discord is best effort. The link is already on the
+                            // clipboard, so a failure here is ignored.
+                            try
+                            {
+                                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("discord://-/channels/@me") { UseShellExecute = true });
+                            }
+                            catch (Exception) { }
+                        }
+                        break;
+                    case "warnSeen":
+                        await WarningSeen(Json.Long(msg, "id"));
+                        break;
+                    case "openFilesList":
+                        var uiLang = UiLanguage();
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+                            "https://game-site.example/" + (Array.IndexOf(SiteLanguages, uiLang) < 0 ? "" : uiLang + "/") + "#files") { UseShellExecute = true });
+                        break;
+                    case "updateLauncher":
+                        await UpdateLauncher();
+                        break;
+                    case "play":
+                        await Play();
+                        break;
+                    case "serversTab":
+                        // Only the open tab refreshes.
+                        if (Json.Bool(msg, "on"))
+                        {
+                            // The timer is started before the first refresh, so polling continues
+                            // even if that refresh throws.
+                            serversTimer.Start();
+                            await RefreshServers();
+                        }
+                        else serversTimer.Stop();
+                        break;
+                    case "friend":
+                        {
+                            var fx = msg;
+                            await FriendAction(Json.Str(fx, "action"), Json.Str(fx, "username"), Json.Str(fx, "code"));
+                        }
+                        break;
+                    case "hostPublic":
+                        await HostPublic(Json.Str(msg, "role"));
+                        break;
+                    case "join":
+                        {
+                            var jx = msg;
+                            await JoinFriend((int)Json.Long(jx, "port"), Json.Str(jx, "from"),
+                                Json.Bool(jx, "dlc"), Json.Str(jx, "map"), Json.Str(jx, "host"));
+                        }
+                        break;
+                    case "pageError":
+                        // A script error on the page, otherwise invisible.
+                        Log.Write("page error: " + Json.Str(msg, "message"));
+                        break;
+                    case "dlc":
+                        {
+                            var dx = msg;
+                            await SetDlc(Json.Str(dx, "id"), Json.Bool(dx, "on"));
+                        }
+                        break;
+                    case "dlcAll":
+                        // Queues every manifest DLC not yet switched on. With no manifest loaded,
+                        // null is passed instead of a list.
+                        await QueueDlc(updater?.Manifest == null ? null
+                            : Json.Objs(updater.Manifest, "dlc")
+                                .Select(p => Json.Str(p, "id"))
+                                .Where(id => !settings.DlcOn(id)).ToList());
+                        break;
+                    case "dlcUnqueue":
+                        // An id that is not queued leaves the queue unchanged. The page is sent
+                        // the queue either way.
+                        dlcQueue.Remove(Json.Str(msg, "id"));
+                        SendDlcQueue();
+                        break;
+                    case "dlcStop":
+                        dlcQueue.Clear();
+                        SendDlcQueue();
+                        break;
+                    case "uninstall":
+                        await UninstallRevival();
+                        break;
+                    case "verify":
+                        await VerifyFiles();
+                        break;
+                    case "deleteAccount":
+                        await AccountDeletion(true);
+                        break;
+                    case "deleteCancel":
+                        await AccountDeletion(false);
+                        break;
+                    case "testVersion":
+                        settings.TestVersion = Json.Bool(msg, "on");
+                        settings.Save();
+                        // The setting is saved before the channel is applied, so it holds even if
+                        // applying fails.
+                        await ApplyTestChannel(null, true);
+                        break;
+                    case "discordActivity":
+                        settings.DiscordActivity = Json.Bool(msg, "on");
+                        settings.Save();
+                        State(new Dictionary<string, object> { ["discordActivity"] = settings.DiscordActivity });
+                        UpdateDiscord();
+                        break;
+                    case "discordShowLevel":
+                        settings.DiscordShowLevel = Json.Bool(msg, "on");
+                        settings.Save();
+                        State(new Dictionary<string, object> { ["discordShowLevel"] = settings.DiscordShowLevel });
+                        UpdateDiscord();
+                        break;
+                    case "discordCard":
+                        discordCard = Json.Obj(msg, "card");
+                        UpdateDiscord();
+                        break;
+                    case "discordGroup":
+                        discordGroup = Json.Obj(msg, "group");
+                        UpdateDiscord();
+                        break;
+                    case "dx11":
+                        SetDx11(Json.Bool(msg, "on"));
+                        break;
+                    case "setLanguage":
+                        SetLanguage(Json.Str(msg, "lang"));
+                        break;
+                    case "minimizeOnPlay":
+                        settings.MinimizeOnPlay = Json.Bool(msg, "on");
+                        settings.Save();
+                        Log.Write("minimize on play: " + (settings.MinimizeOnPlay ? "on" : "off"));
+                        State(new Dictionary<string, object> { ["minimizeOnPlay"] = settings.MinimizeOnPlay });
+                        break;
+                    case "dx11On":
+                        SetDx11(true);
+                        Toast("good", "DirectX 11 on", "The game starts with DirectX 11 from now on: press PLAY.");
+                        break;
+                    case "discordLink":
+                        await LinkDiscord();
+                        break;
+                    case "discordSignIn":
+                        await DiscordSignIn();
+                        break;
+                    case "discordSignInCancel":
+                        // Stops the poll.
+                        dcLoginId = null;
+                        // The generation bump, together with the cleared id, marks any poll
+                        // already in flight as stale.
+                        dcGeneration++;
+                        State(new Dictionary<string, object> { ["dcSignIn"] = "idle" });
+                        break;
+                    case "discordRegister":
+                        await DiscordRegister(Json.Str(msg, "username"));
+                        break;
+                    case "forgot":
+                        await ForgotPassword(Json.Str(msg, "login"));
+                        break;
+                    case "setEmail":
+                        await SetEmail(Json.Str(msg, "email"));
+                        break;
+                    case "confirmEmail":
+                        await ConfirmEmail(Json.Str(msg, "code"));
+                        break;
+                    case "setPassword":
+                        {
+                            var px = msg;
+                            await SetPassword(Json.Str(px, "current"), Json.Str(px, "password"));
+                        }
+                        break;
+                    case "setUsername":
+                        await SetUsername(Json.Str(msg, "username"));
+                        break;
+                    case "maxProgress":
+                        await MaxProgress();
+                        break;
+                    case "bug":
+                        {
+                            var bx = msg;
+                            await SendBug(Json.Str(bx, "category"), Json.Str(bx, "text"),
+                                Json.Bool(bx, "logs"), Json.Strs(bx, "images").ToList(),
+                                Json.Str(bx, "ref"), Json.Str(bx, "tag"));
+                        }
+                        break;
+                    case "openBugs":
+                        // The flag is set before loading, so the reports load knows the view is
+                        // open.
+                        bugsOpen = true;
+                        State(new Dictionary<string, object> { ["type"] = "openBugs" });
+                        await LoadReports(false);
+                        break;
+                    case "bugsClosed":
+                        bugsOpen = false;
+                        break;
+                    case "bugMessage":
+                        {
+                            var mx = msg;
+                            await SendBugMessage(Json.Long(mx, "id"), Json.Str(mx, "text"),
+                                Json.Bool(mx, "logs"), Json.Strs(mx, "images").ToList());
+                        }
+                        break;
+                    case "openCheats":
+                        cheatsOpen = true;
+                        State(new Dictionary<string, object> { ["type"] = "openCheats" });
+                        await LoadReports(false);
+                        break;
+                    case "cheatsClosed":
+                        cheatsOpen = false;
+                        break;
+                    case "pickClip":
+                        PickClip("cheat");
+                        break;
+                    case "pickReportClip":
+                        PickClip("report");
+                        break;
+                    case "pickBugClip":
+                        PickClip("bug");
+                        break;
+                    case "clearBugClip":
+                        RemoveClip(bugClips, msg, "bugClips");
+                        break;
+                    case "clearReportClip":
+                        // The report and cheat clips are single values and are simply dropped. Bug
+                        // and message clips are lists and go through RemoveClip.
+                        reportClip = null;
+                        break;
+                    case "reportClipUpload":
+                        await ReportClipUpload(msg);
+                        break;
+                    case "clearClip":
+                        cheatClip = null;
+                        break;
+                    case "cheat":
+                        await SendCheat(Json.Str(msg, "reported"), Json.Str(msg, "text"),
+                            Json.Strs(msg, "images").ToList(),
+                            Json.Str(msg, "ref"), Json.Str(msg, "reason") ?? "cheating");
+                        break;
+                    case "viewLogs":
+                        await ViewLogs(Json.Long(msg, "id"), Json.Long(msg, "event"));
+                        break;
+                    case "cheatMessage":
+                        {
+                            var cx = msg;
+                            await SendCheatMessage(Json.Long(cx, "id"), Json.Str(cx, "text"),
+                                Json.Strs(cx, "images").ToList());
+                        }
+                        break;
+                    case "pickMsgClip":
+                        PickClip("msg");
+                        break;
+                    case "clearMsgClip":
+                        RemoveClip(msgClips, msg, "msgClips");
+                        break;
+                    case "community":
+                        await CommunityCall(msg);
+                        break;
+                    case "communityImage":
+                        await CommunityImage(msg);
+                        break;
+                    case "profileImage":
+                        await ProfileImage(msg);
+                        break;
+                    case "activity":
+                        // The away state is stored before presence is pushed, so the push carries
+                        // it.
+                        uiAway = Json.Bool(msg, "away");
+                        await PushPresence(false);
+                        break;
+                    case "ready":
+                        await Startup();
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                // The full exception goes to the log; the user sees only its message.
+                Log.Write("error: " + ex);
+                Toast("bad", "Something went wrong", ex.Message);
+            }
+        }
+    }
+}
