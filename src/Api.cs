@@ -23,7 +23,7 @@ namespace EvreBex
     // requests to the revival API. the token is the signed-in account.
     internal class Api
     {
-        const string ApiBase = "https://api.launcher.example";
+        static readonly string ApiBase = Config.Api;
 
         public static readonly HttpClient Http;
 

@@ -5,12 +5,14 @@ namespace EvreBex
 {
     internal static class Config
     {
-        public const string Api = "https://api.launcher.example";
-        public const string ManifestUrl = Api + "/updates/manifest.json";
-        public const string SignatureUrl = Api + "/updates/manifest.sig";
+        // EVREBEX_API points the launcher at another server (a test machine's stand-in).
+        public static readonly string Api = Environment.GetEnvironmentVariable("EVREBEX_API") ?? "https://api.launcher.example";
+        public static readonly string ManifestUrl = Api + "/updates/manifest.json";
+        public static readonly string SignatureUrl = Api + "/updates/manifest.sig";
 
         // Public half of the update-signing key; every update manifest is signed with it.
-        public const string UpdatePublicKey = "DAShBnxG+tOeg2yvXcmhm85O8Myyv37T7HVVd7ld/YEViijaCNPNj8CFT+zovWcvrj9JdV8RKJga8HNS3o+zkg==";
+        // EVREBEX_UPDATE_KEY replaces it for a server that signs its own manifests.
+        public static readonly string UpdatePublicKey = Environment.GetEnvironmentVariable("EVREBEX_UPDATE_KEY") ?? "DAShBnxG+tOeg2yvXcmhm85O8Myyv37T7HVVd7ld/YEViijaCNPNj8CFT+zovWcvrj9JdV8RKJga8HNS3o+zkg==";
 
         // The updates folder a player's beta code points at. A code that can't be one
         // (weird characters, out of range) reads as the default folder.

@@ -370,7 +370,7 @@ internal partial class ShellForm : Form {
             // 8 << 20 is 8,388,608 bytes, checked on the decoded data. Bad base64 throws
             // FormatException, reported as unreadable.
             if (data.Length > 8 << 20) throw new ApiException(413, "the image is over 8 MB");
-            reply["data"] = await api.UploadProfileImage(data, Json.Str(m, "mime"), kind, hv("x", ref m), hv("y", ref m));
+            reply["data"] = await api.UploadProfileImage(data, Json.Str(m, "mime"), kind, Fraction("x", m), Fraction("y", m));
             reply["ok"] = true;
         } catch (Exception e) {
             reply["ok"] = false;

@@ -19,6 +19,227 @@ namespace EvreBex
     // Borderless window hosting the app UI.
     internal partial class ShellForm : Form
     {
+        internal static readonly string LinkFile = Path.Combine(Config.DataDir, "link.txt");
+        private const string DiscordInvite = "https://discord.gg/evrebex";
+        private const string SiteUrl = "https://launcher-site.example/";
+        // The largest video clip a report takes: 8 MB.
+        private const long MaxClip = 8L << 20;
+        private const int WM_NCLBUTTONDOWN = 0xA1;
+        private const int HTCAPTION = 2;
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool ReleaseCapture();
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+
+        // Held as a Control: Mono loads the types of a class's fields with the class, and WebView2
+        // is only found once Program's resolver is in place.
+        private readonly Control page;
+        private Microsoft.Web.WebView2.WinForms.WebView2 web => (Microsoft.Web.WebView2.WinForms.WebView2)page;
+        private readonly NotifyIcon tray;
+        private readonly Timer serverTimer, friendsTimer, updateTimer, serversTimer;
+        private readonly Api api;
+        private readonly Settings settings;
+        private readonly DiscordRpc discord;
+        private readonly LobbyAvatars lobbyAvatars;
+        private Overlay overlay;
+        private Updater updater;
+        private FormWindowState lastWindowState;
+        private bool active, busy, playing, signedIn, closeConfirmed, updatingLauncher, exePatchPending;
+        private string maintenance, launcherUpdate, manifestVersion, notesSent, discordName, deletionStatus;
+        private List<Dictionary<string, object>> gamePlan, serverNotes;
+        private DateTime serverNotesAt;
+        private string serverNotesToken;
+        private Dictionary<string, object> lastMe, testChannel, lastFriendsView, discordCard, discordGroup;
+        private DateTime freshUntil;
+        private string dcLoginId;
+        private int dcGeneration, friendsLoop;
+        private bool linkingDiscord, refreshingFriends, pushingPresence, measuringPings, networkChanged, uiAway;
+        private string friendsEtag, lastFriendsKey, lastOwnPresence, lastPresenceKey, lastSocial;
+        private string lastHostOrder, lastQpOffer, lastResumeOrder, outdatedShown;
+        private DateTime lastPresence, lastWatchWrite, toolsCheckedAt, lastChime;
+        private List<RelayPings.Relay> relays = new List<RelayPings.Relay>();
+        private Dictionary<string, int> relayPings;
+        private DateTime relayPingsAt;
+        private string addressProof;
+        private int addressProofPort;
+        private DateTime addressProofSent;
+        private List<string> modsAllowedNow = new List<string>();
+        private readonly HashSet<string> toolsReported = new HashSet<string>();
+        private bool wasInMatch, wasHost;
+        private DateTime hostLeftUntil, hostLeftAskedAt, hostWarnUntil, hostWarnAskedAt;
+        private readonly HashSet<string> seenInvites = new HashSet<string>(), seenSquadInvites = new HashSet<string>(),
+            seenLobbyInvites = new HashSet<string>(), seenRequests = new HashSet<string>(), reachedSessions = new HashSet<string>();
+        private bool freshInvite, invitesPrimed;
+        private string followSession;
+        private int followTries;
+        private DateTime followAt;
+        private readonly Dictionary<int, string> buildsByPort = new Dictionary<int, string>();
+        private bool activityShown;
+        private string activityKey;
+        private DateTime activitySince;
+        private long? warnShown, patchNotesStamp, bugsFetched;
+        private bool warnDue, lastInGame, warnResumePlay;
+        private readonly List<string> dlcQueue = new List<string>();
+        private string dlcCurrent;
+        private double dlcProgress = -1;
+        private DateTime dlcSentAt;
+        private readonly List<string> bugClips = new List<string>(), msgClips = new List<string>();
+        private string cheatClip, reportClip;
+        private bool bugsOpen, cheatsOpen;
+        private int serverUnread, unseenInChat;
+        private List<Dictionary<string, object>> overlayFriends = new List<Dictionary<string, object>>();
+        private readonly Dictionary<string, Dictionary<string, object>> overlayInvites = new Dictionary<string, Dictionary<string, object>>();
+        private readonly Dictionary<string, DateTime> overlayInvited = new Dictionary<string, DateTime>();
+        private readonly Dictionary<string, KeyValuePair<object, DateTime>> overlaySet = new Dictionary<string, KeyValuePair<object, DateTime>>();
+        private readonly Dictionary<string, Dictionary<string, object>> overlaySeenMatches = new Dictionary<string, Dictionary<string, object>>();
+        private Dictionary<string, object> overlayReport;
+        private string overlayJoinName;
+        private int overlayJoinPort;
+        private DateTime overlayJoinAt;
+
+        public ShellForm()
+        {
+            Text = "EvreBex";
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.CenterScreen;
+            Size = new System.Drawing.Size(1180, 720);
+            MinimumSize = new System.Drawing.Size(900, 560);
+            try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
+            page = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill };
+            Controls.Add(page);
+
+            settings = Settings.Load();
+            api = new Api();
+            api.Banned += e => State(new Dictionary<string, object> { ["ban"] = new Dictionary<string, object>
+                { ["until"] = e.BannedUntil.Value.ToString("o"), ["reason"] = e.BanReason, ["text"] = BanText(e.BannedUntil.Value, e.BanReason) } });
+            discord = new DiscordRpc();
+            lobbyAvatars = new LobbyAvatars(api, () => GameInstall.IsGameRoot(settings.GameRoot) ? GameInstall.Win64(settings.GameRoot) : null);
+            WatchNetwork();
+
+            serverTimer = new Timer { Interval = 60000 };
+            serverTimer.Tick += async (s, e) => await RefreshMaintenance();
+            friendsTimer = new Timer { Interval = 5000 };
+            friendsTimer.Tick += async (s, e) =>
+            {
+                if (!signedIn) return;
+                var presence = PushPresence();
+                var pings = MeasurePings();
+                var actions = ModSocialActions();
+                lobbyAvatars.Tick();
+                SendAddressProof(false);
+                CheckWarnings();
+                UpdateDiscord();
+                overlay?.Push(false);
+                await Task.WhenAll(presence, pings, actions);
+            };
+            updateTimer = new Timer { Interval = 10 * 60000 };
+            updateTimer.Tick += async (s, e) =>
+            {
+                if (playing || GameInstall.IsRunning()) await CheckWhilePlaying();
+                else if (!busy) await CheckUpdates(false);
+            };
+            serversTimer = new Timer { Interval = 10000 };
+            serversTimer.Tick += async (s, e) => await RefreshServers();
+
+            var menu = new ContextMenuStrip();
+            menu.Items.Add("Open", null, (s, e) => ShowFromTray());
+            menu.Items.Add("Quit", null, (s, e) => Close());
+            tray = new NotifyIcon { Text = "EvreBex", Icon = Icon ?? System.Drawing.SystemIcons.Application, ContextMenuStrip = menu, Visible = true };
+            tray.DoubleClick += (s, e) => ShowFromTray();
+
+            Activated += (s, e) => active = true;
+            Deactivate += (s, e) => active = false;
+            Resize += (s, e) =>
+            {
+                if (lastWindowState == FormWindowState.Minimized && WindowState != FormWindowState.Minimized) Restored();
+                lastWindowState = WindowState;
+            };
+            Load += async (s, e) => await LoadPage();
+        }
+
+        // The page, once WebView2 is up; its messages go to HandleJson.
+        private async Task LoadPage()
+        {
+            try
+            {
+                var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Config.DataDir, "webview2"));
+                await web.EnsureCoreWebView2Async(env);
+                web.CoreWebView2.WebMessageReceived += async (s, e) => await HandleJson(Json.Parse(e.WebMessageAsJson));
+                using (var stream = typeof(ShellForm).Assembly.GetManifestResourceStream("EvreBex.ui.index.html"))
+                using (var reader = new StreamReader(stream))
+                    web.CoreWebView2.NavigateToString(reader.ReadToEnd());
+            }
+            catch (Exception e)
+            {
+                Log.Write("webview2: " + e);
+                MessageBox.Show("The launcher's page could not start: " + e.Message, "EvreBex");
+            }
+        }
+
+        // Sends state to the page; callable from any thread. Before the page is up it is dropped.
+        private void State(Dictionary<string, object> state)
+        {
+            if (!IsHandleCreated) return;
+            if (InvokeRequired) { BeginInvoke((Action)(() => State(state))); return; }
+            if (web.CoreWebView2 == null) return;
+            web.CoreWebView2.PostWebMessageAsJson(Json.Write(state));
+        }
+
+        private void Toast(string kind, string title, string text, int ms = 5200, Dictionary<string, object> button = null)
+        {
+            State(new Dictionary<string, object> { ["type"] = "toast", ["kind"] = kind, ["title"] = title, ["text"] = text, ["ms"] = ms, ["button"] = button });
+        }
+
+        // The big button: progress -1 is "under way, amount unknown".
+        private void PlayButton(string kind, string label, string text, double? progress, bool busy = true, bool disabled = true)
+        {
+            State(new Dictionary<string, object> { ["play"] = new Dictionary<string, object>
+                { ["kind"] = kind, ["label"] = label, ["text"] = text, ["progress"] = progress, ["busy"] = busy, ["disabled"] = disabled } });
+        }
+
+        private void ShowFromTray()
+        {
+            Show();
+            if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+            Activate();
+        }
+
+        // Brought in front of the game's window for a moment, then back to a normal window.
+        private void ShowOverGame()
+        {
+            ShowFromTray();
+            TopMost = true;
+            TopMost = false;
+        }
+
+        // A second start of the launcher asked this one to show itself.
+        public void ShowFromOtherInstance()
+        {
+            ShowFromTray();
+            HandleLink();
+        }
+
+        // The saved language when it is one the launcher knows, else the system's, else English.
+        private string UiLanguage()
+        {
+            if (Array.IndexOf(Languages, settings.Language) >= 0) return settings.Language;
+            var culture = System.Globalization.CultureInfo.CurrentUICulture;
+            if (Array.IndexOf(Languages, culture.Name) >= 0) return culture.Name;
+            return Array.IndexOf(Languages, culture.TwoLetterISOLanguageName) >= 0 ? culture.TwoLetterISOLanguageName : "en";
+        }
+
+        private void SetLanguage(string lang)
+        {
+            settings.Language = lang == "auto" ? null : lang;
+            settings.Save();
+            State(new Dictionary<string, object> { ["language"] = settings.Language ?? "auto", ["uiLanguage"] = UiLanguage() });
+            // The notes come again in the new language.
+            serverNotesAt = DateTime.MinValue;
+            SendNotes();
+        }
+
         /// <summary>
         /// Runs one command sent by the page, chosen by "cmd". An unknown or missing cmd does
         /// nothing. Any exception, including one from an awaited call, is caught below, so the page

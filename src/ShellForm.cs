@@ -12,6 +12,36 @@ namespace EvreBex
     // The rest of the launcher's logic: how it signs in, talks to the server and starts Propnight.
     internal partial class ShellForm
     {
+        private Task SignIn(bool register, string username, string password) { Log.Write("issue 4: not yet"); return Task.CompletedTask; }
+
+        private Task SignOut() { Log.Write("issue 4: not yet"); return Task.CompletedTask; }
+
+        private string BanText(DateTime until, string reason) { Log.Write("issue 4: not yet"); return null; }
+
+        private string AuthMessage(ApiException e) { Log.Write("issue 4: not yet"); return null; }
+
+        private void ClearBan() { Log.Write("issue 4: not yet"); }
+
+        private void HandleLink() { Log.Write("issue 4: not yet"); }
+
+        private Task HandleLinkText(string link) { Log.Write("issue 4: not yet"); return Task.CompletedTask; }
+
+        private void RegisterLinkScheme() { Log.Write("issue 4: not yet"); }
+
+        private Task CheckUpdates(bool force) { Log.Write("issue 5: not yet"); return Task.CompletedTask; }
+
+        private void PickFolder() { Log.Write("issue 5: not yet"); }
+
+        private Task UpdateLauncher() { Log.Write("issue 5: not yet"); return Task.CompletedTask; }
+
+        private Task Play() { Log.Write("issue 6: not yet"); return Task.CompletedTask; }
+
+        private Task JoinFriend(int port, string from, bool dlc, string map, string host) { Log.Write("issue 7: not yet"); return Task.CompletedTask; }
+
+        private Task HostPublic(string role) { Log.Write("issue 7: not yet"); return Task.CompletedTask; }
+
+        private void ApplyLobby(Dictionary<string, object> f) { Log.Write("issue 7: not yet"); }
+
         private async Task RefreshMaintenance()
         {
             try
@@ -191,7 +221,7 @@ namespace EvreBex
             serverTimer.Start();
             // The server status request runs alongside the sign-in. Every path below awaits it
             // before Startup ends.
-            var server = RefreshServer();   // start the server status early
+            var server = RefreshMaintenance();   // start the server status early
             // The game folder is only searched for when the saved one is not a Propnight install.
             if (!GameInstall.IsGameRoot(settings.GameRoot))
             {
@@ -459,7 +489,7 @@ namespace EvreBex
         private async Task SetUsername(string username)
         {
             // The rename is refused while the game runs.
-            if (GameInstall.IsRunning()) { hl("Close the game first: it takes your name when it starts."); return; }
+            if (GameInstall.IsRunning()) { AccountFormError("Close the game first: it takes your name when it starts."); return; }
             try
             {
                 var r = await api.SetUsername(username);
@@ -471,7 +501,7 @@ namespace EvreBex
                 Toast("good", "Username changed", "You are now " + settings.Username + ". Your friends see it right away.");
                 await RefreshAccount();
             }
-            catch (Exception e) { hl(e is ApiException ? e.Message : "Could not reach the server: " + e.Message); }
+            catch (Exception e) { AccountFormError(e is ApiException ? e.Message : "Could not reach the server: " + e.Message); }
         }
 
         private async Task SetPassword(string current, string password)
