@@ -75,6 +75,7 @@ namespace EvreBex
                 s.DirectX11 = Json.Bool(o, "DirectX11");
                 s.MinimizeOnPlay = Json.Bool(o, "MinimizeOnPlay");
                 s.Language = Json.Str(o, "Language");
+                s.NotesSeen = Json.Str(o, "NotesSeen");
                 // DiscordActivity is stored as "DiscordPresence". For these flags a missing key
                 // means on, so older files keep the defaults.
                 s.DiscordActivity = !o.ContainsKey("DiscordPresence") || Json.Bool(o, "DiscordPresence");
@@ -118,7 +119,7 @@ namespace EvreBex
                 ["DiscordShowLevel"] = DiscordShowLevel, ["MessageSound"] = MessageSound, ["VoteSound"] = VoteSound, ["VoteNotify"] = VoteNotify,
                 ["SoundVolume"] = SoundVolume, ["RecentEmojis"] = RecentEmojis ?? "", ["Theme"] = Theme ?? "red", ["EmailAnnounced"] = EmailPrompted,
                 ["BugsSeen"] = BugsSeen, ["CheatsSeen"] = CheatsSeen,
-                ["DirectX11"] = DirectX11, ["MinimizeOnPlay"] = MinimizeOnPlay, ["Language"] = Language,
+                ["DirectX11"] = DirectX11, ["MinimizeOnPlay"] = MinimizeOnPlay, ["Language"] = Language, ["NotesSeen"] = NotesSeen,
                 ["OverlayNotifyOnline"] = OverlayNotifyOnline, ["OverlayNotifyInvites"] = OverlayNotifyInvites,
                 ["OverlayTimer"] = OverlayTimer, ["OverlayRight"] = OverlayRight, ["OverlayFps"] = OverlayFps
             }), Encoding.UTF8);

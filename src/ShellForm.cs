@@ -12,27 +12,195 @@ namespace EvreBex
     // The rest of the launcher's logic: how it signs in, talks to the server and starts Propnight.
     internal partial class ShellForm
     {
-        private Task SignIn(bool register, string username, string password) { Log.Write("issue 4: not yet"); return Task.CompletedTask; }
+        // Sign in or register; the server's answer carries the token and the account, as a
+        // Discord sign-in does.
+        private async Task SignIn(bool register, string username, string password)
+        {
+            try
+            {
+                var r = register ? await api.Register(username, password) : await api.Login(username, password);
+                var account = Json.Obj(r, "account");
+                settings.Token = api.Token = Json.Str(r, "token");
+                Remember(account);
+                Log.Write(register ? "registered " + settings.Username : "signed in as " + settings.Username);
+                ClearBan();
+                await ApplyTestChannel(account, false);
+                await EnterHome();
+            }
+            catch (ApiException e) { ShowAuth(AuthMessage(e)); }
+            catch (Exception e) { ShowAuth("Server unreachable: " + e.Message); }
+        }
 
-        private Task SignOut() { Log.Write("issue 4: not yet"); return Task.CompletedTask; }
+        private async Task SignOut()
+        {
+            // The session ends here whatever the server says.
+            try { await api.Logout(); } catch (Exception e) { Log.Write("sign out: " + e.Message); }
+            settings.Token = null;
+            settings.Save();
+            api.Token = null;
+            signedIn = false;
+            friendsLoop++;        // the running friends loop stops at its next turn
+            friendsTimer.Stop();
+            updateTimer.Stop();
+            serversTimer.Stop();
+            Log.Write("signed out");
+            ShowAuth("");
+        }
 
-        private string BanText(DateTime until, string reason) { Log.Write("issue 4: not yet"); return null; }
+        private static string BanText(DateTime until, string reason)
+        {
+            return "Your account is banned until " + until.ToString("d MMM yyyy, HH:mm", System.Globalization.CultureInfo.InvariantCulture)
+                + " UTC." + (string.IsNullOrEmpty(reason) ? "" : "\nReason: " + reason);
+        }
 
-        private string AuthMessage(ApiException e) { Log.Write("issue 4: not yet"); return null; }
+        private static string AuthMessage(ApiException e)
+        {
+            return e.BannedUntil != null ? BanText(e.BannedUntil.Value, e.BanReason) : e.Message;
+        }
 
-        private void ClearBan() { Log.Write("issue 4: not yet"); }
+        private void ClearBan()
+        {
+            State(new Dictionary<string, object> { ["ban"] = null });
+        }
 
-        private void HandleLink() { Log.Write("issue 4: not yet"); }
+        // A link from the command line, kept in LinkFile until the player is signed in.
+        private void HandleLink()
+        {
+            if (!signedIn || !File.Exists(LinkFile)) return;
+            string link;
+            try { link = File.ReadAllText(LinkFile).Trim(); File.Delete(LinkFile); }
+            catch (IOException e) { Log.Write("link: " + e.Message); return; }
+            if (link.StartsWith("evrebex://", StringComparison.OrdinalIgnoreCase)) HandleLinkText(link);
+        }
 
-        private Task HandleLinkText(string link) { Log.Write("issue 4: not yet"); return Task.CompletedTask; }
+        // evrebex://join/<session id> joins that game, evrebex://u/<name> opens a profile, any
+        // other link is the page's.
+        private async Task HandleLinkText(string link)
+        {
+            Log.Write("link: " + link);
+            var rest = link.Substring("evrebex://".Length).TrimEnd('/');
+            if (rest.StartsWith("join/", StringComparison.OrdinalIgnoreCase))
+            {
+                var id = rest.Substring("join/".Length);
+                Dictionary<string, object> session;
+                try { session = Json.Objs(await api.Sessions(), "sessions").FirstOrDefault(x => Json.Str(x, "id") == id); }
+                catch (Exception e) { Log.Write("link: " + e.Message); Toast("bad", "Could not join", "The server could not be reached. Try again later."); return; }
+                if (session == null) { Toast("warn", "Game not found", "This game is over, or it is not open to you."); return; }
+                RememberBuild(session);
+                await JoinFriend((int)Json.Long(session, "port"), Json.Str(session, "hostName"), Json.Bool(session, "dlc"),
+                    MapName(Json.Str(session, "map")), Json.Str(session, "host"));
+            }
+            else if (rest.StartsWith("u/", StringComparison.OrdinalIgnoreCase) && Regex.IsMatch(rest.Substring(2), "^[\\w-]{1,32}$"))
+            {
+                ShowFromTray();
+                if (web.CoreWebView2 != null) await web.CoreWebView2.ExecuteScriptAsync("openProfile(" + Json.Write(rest.Substring(2)) + ")");
+            }
+            else State(new Dictionary<string, object> { ["type"] = "link", ["link"] = link });
+        }
 
-        private void RegisterLinkScheme() { Log.Write("issue 4: not yet"); }
+        // evrebex:// links open this launcher.
+        private void RegisterLinkScheme()
+        {
+            try
+            {
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\evrebex"))
+                {
+                    key.SetValue("", "URL:EvreBex");
+                    key.SetValue("URL Protocol", "");
+                    using (var command = key.CreateSubKey(@"shell\open\command"))
+                        command.SetValue("", "\"" + Application.ExecutablePath + "\" \"%1\"");
+                }
+            }
+            catch (Exception e) { Log.Write("link scheme: " + e.Message); }
+        }
 
-        private Task CheckUpdates(bool force) { Log.Write("issue 5: not yet"); return Task.CompletedTask; }
+        private bool checkingUpdates;
 
-        private void PickFolder() { Log.Write("issue 5: not yet"); }
+        // What the manifest asks of this install. A forced check runs even while another one is
+        // under way, so it sees what just changed on disk.
+        private async Task CheckUpdates(bool force)
+        {
+            if (busy || (checkingUpdates && !force)) return;
+            checkingUpdates = true;
+            SendUpdateState(true);
+            try
+            {
+                var work = new Updater(settings, (text, f) => PlayButton("play", "PLAY", text, f));
+                await work.LoadManifest();
+                updater = work;
+                manifestVersion = Json.Str(work.Manifest, "version");
+                launcherUpdate = work.LauncherUpdate();
+                var plan = GameInstall.IsGameRoot(settings.GameRoot) ? await work.Plan(settings.GameRoot) : new List<Dictionary<string, object>>();
+                // The game's own exe is patched by PLAY, not downloaded as a game update.
+                exePatchPending = plan.Any(IsGameExe);
+                gamePlan = plan.Where(f => !IsGameExe(f)).ToList();
+                Log.Write("update check: version " + manifestVersion + ", " + gamePlan.Count + " file(s) to download"
+                    + (exePatchPending ? ", exe patch" : "") + (launcherUpdate != null ? ", launcher " + launcherUpdate : ""));
+                SendUpdateState();
+                SendDlcState();
+                await SendNotes();
+            }
+            catch (Exception e)
+            {
+                Log.Write("update check failed: " + e.Message);
+                SendUpdateState(false, true);
+            }
+            finally { checkingUpdates = false; }
+            ShowIdleButton();
+        }
 
-        private Task UpdateLauncher() { Log.Write("issue 5: not yet"); return Task.CompletedTask; }
+        private static bool IsGameExe(Dictionary<string, object> file)
+            => string.Equals(Json.Str(file, "path"), "Propnight.exe", StringComparison.OrdinalIgnoreCase);
+
+        private void PickFolder()
+        {
+            using (var dlg = new FolderBrowserDialog { Description = "Choose the Propnight folder: steamapps\\common\\Propnight" })
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                if (!GameInstall.IsGameRoot(dlg.SelectedPath))
+                {
+                    Toast("warn", "Not a Propnight folder", dlg.SelectedPath + " has no Propnight.exe. Pick steamapps\\common\\Propnight.", 9000);
+                    return;
+                }
+                settings.GameRoot = dlg.SelectedPath;
+                settings.Save();
+                Log.Write("game folder: " + settings.GameRoot);
+                State(new Dictionary<string, object> { ["gameRoot"] = settings.GameRoot });
+            }
+            CheckUpdates(true);
+        }
+
+        // The new launcher replaces this exe, which steps aside as .old and is deleted by the
+        // next start.
+        private async Task UpdateLauncher()
+        {
+            if (updatingLauncher || updater == null || updater.LauncherUpdate() == null) return;
+            updatingLauncher = true;
+            SendUpdateState();
+            var exe = Application.ExecutablePath;
+            var old = exe + ".old";
+            try
+            {
+                var staged = await updater.DownloadLauncher();
+                if (File.Exists(old)) try { File.Delete(old); } catch (Exception) { old = exe + ".1.old"; }
+                File.Move(exe, old);
+                File.Copy(staged, exe);
+                File.Delete(staged);
+                Log.Write("launcher updated to " + launcherUpdate + ": restarting");
+                Process.Start(exe, "--after-update " + Process.GetCurrentProcess().Id);
+                closeConfirmed = true;
+                Close();
+            }
+            catch (Exception e)
+            {
+                Log.Write("launcher update failed: " + e.Message);
+                if (!File.Exists(exe) && File.Exists(old)) File.Move(old, exe);
+                Toast("bad", "Launcher update failed", e.Message, 9000);
+                updatingLauncher = false;
+                SendUpdateState();
+                ShowIdleButton();
+            }
+        }
 
         private Task Play() { Log.Write("issue 6: not yet"); return Task.CompletedTask; }
 
