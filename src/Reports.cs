@@ -61,7 +61,7 @@ namespace EvreBex
                     try
                     {
                         var record = Json.Parse(line);
-                        await post(record); sent++; Log.Write(describe(record));
+                        await post(record); sent++; Log.Write(describe(record)); Sent?.Invoke(record);
                     }
                     // 400 is a record the server has read and refused: keeping it would be
                     // refused the same way forever.

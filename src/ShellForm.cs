@@ -167,6 +167,7 @@ namespace EvreBex
                 Log.Write("game folder: " + settings.GameRoot);
                 State(new Dictionary<string, object> { ["gameRoot"] = settings.GameRoot });
             }
+            StartReports();
             CheckUpdates(true);
         }
 
@@ -202,13 +203,164 @@ namespace EvreBex
             }
         }
 
-        private Task Play() { Log.Write("issue 6: not yet"); return Task.CompletedTask; }
+        // PLAY: the checks in ShowIdleButton's order, a pending game update on its own, else the
+        // files made right, the profile synced, the proof asked for, and the game started and
+        // watched until it ends.
+        private async Task Play()
+        {
+            if (busy || playing) return;
+            if (maintenance != null) { Toast("warn", "Maintenance", maintenance, 8000); return; }
+            if (!GameInstall.IsGameRoot(settings.GameRoot)) { PickFolder(); return; }
+            if (launcherUpdate != null) { await UpdateLauncher(); return; }
+            if (GameInstall.IsRunning()) { Toast("warn", "Propnight is already running", "Close it first, then press PLAY."); return; }
+            // An unseen warning comes first; WarningSeen presses PLAY again after the last one.
+            if (ShowWarning()) { warnResumePlay = true; return; }
+            if (updater?.Manifest == null || gamePlan == null) await CheckUpdates(true);
+            if (updater?.Manifest == null || gamePlan == null) { Toast("bad", "Can't check the game files", "The update server could not be reached. Try again in a moment."); return; }
+            var root = settings.GameRoot;
+            var win64 = GameInstall.Win64(root);
+            var work = new Updater(settings, ShowUpdating) { Manifest = updater.Manifest };
+            busy = true;
+            Process game;
+            ProfileSync sync;
+            DateTime started;
+            try
+            {
+                if (gamePlan.Count > 0)
+                {
+                    await UpdateAndClean(work, gamePlan);
+                    gamePlan = new List<Dictionary<string, object>>();
+                    Toast("good", "Game updated", "The game starts with PLAY afterwards.");
+                    return;
+                }
+                // Files that were installed and checked before, and differ now, were changed since.
+                var known = Json.Objs(work.Manifest, "files").Where(work.Wanted)
+                    .Where(f => settings.KnownSha256(Updater.PathOf(root, Json.Str(f, "path")), out _) == Json.Str(f, "sha256")).ToList();
+                var plan = await work.Plan(root);
+                var tampered = plan.Where(known.Contains).Select(f => Json.Str(f, "path")).ToList();
+                if (tampered.Count > 0)
+                {
+                    Log.Write("files changed since install: " + string.Join(", ", tampered));
+                    await ReportTamper(tampered, "play");
+                }
+                if (plan.Count > 0) await UpdateAndClean(work, plan);
+                exePatchPending = false;
+                sync = new ProfileSync(api, settings, ShowSyncing);
+                await sync.BeforeLaunch();
+                string ticket = null;
+                try
+                {
+                    ticket = Json.Str(await api.ProofTicket(settings.GameBuild), "ticket");
+                    File.WriteAllText(Path.Combine(win64, "revival-proof.txt"), Json.Str(await api.ProofChallenge(ticket), "challenge"));
+                }
+                catch (Exception e) { Log.Write("proof: " + e.Message); ticket = null; }
+                modsAllowedNow = GameInstall.ForeignMods(root, new List<string>());
+                started = DateTime.UtcNow;
+                game = Process.Start(new ProcessStartInfo(Path.Combine(root, "Propnight.exe"), settings.DirectX11 ? "-dx11" : "")
+                    { WorkingDirectory = root, UseShellExecute = false });
+                playing = true;
+                Log.Write("game started" + (settings.DirectX11 ? " with DirectX 11" : ""));
+                sync.StartWatching();
+                if (ticket != null) ProofAnswer(ticket, Path.Combine(win64, "revival-proof-answer.json"), game);
+            }
+            catch (Exception e)
+            {
+                Log.Write("play failed: " + e);
+                Toast("bad", "Can't start the game", e.Message, 9000);
+                return;
+            }
+            finally
+            {
+                busy = false;
+                if (!playing) await CheckUpdates(true);
+            }
+            PlayButton("play", "RUNNING", "Propnight is running.", null, false, true);
+            if (settings.MinimizeOnPlay) WindowState = FormWindowState.Minimized;
+            await PushPresence(true);
+            await Task.Run(() => game.WaitForExit());
+            playing = false;
+            Log.Write("game ended");
+            try { await sync.AfterExit(); }
+            catch (Exception e) { Toast("bad", "Your profile", e.Message, 20000); }
+            sync.Dispose();
+            game.Dispose();
+            if (GpuCrashSince(started))
+                Toast("bad", "The game crashed on the graphics card", "DirectX 12 failed on this card: DirectX 11 often runs where it doesn't.", 20000,
+                    new Dictionary<string, object> { ["label"] = "Use DirectX 11", ["cmd"] = "dx11On" });
+            else if (CrashSince(started))
+                Toast("bad", "The game crashed", "If it happens again, send a bug report with your logs from the Reports tab.", 12000);
+            await CheckUpdates(true);
+        }
 
-        private Task JoinFriend(int port, string from, bool dlc, string map, string host) { Log.Write("issue 7: not yet"); return Task.CompletedTask; }
+        private Reports playerReports, matchReports;
 
-        private Task HostPublic(string role) { Log.Write("issue 7: not yet"); return Task.CompletedTask; }
+        // What the game leaves for the server in its folder is sent from there.
+        private void StartReports()
+        {
+            playerReports?.Dispose();
+            matchReports?.Dispose();
+            if (!GameInstall.IsGameRoot(settings.GameRoot)) return;
+            playerReports = Reports.PlayerReports(api, settings.GameRoot);
+            playerReports.Sent = r => overlayReport = r;
+            matchReports = Reports.Matches(api, settings.GameRoot);
+            matchReports.Sent = OverlayMatchSeen;
+            playerReports.Start();
+            matchReports.Start();
+        }
 
-        private void ApplyLobby(Dictionary<string, object> f) { Log.Write("issue 7: not yet"); }
+        // Into a friend's game: the running game gets a join command; a closed one is started
+        // with the command waiting for it.
+        private async Task JoinFriend(int port, string from, bool dlc, string map, string host)
+        {
+            if (VersionBlocked(port, from)) return;
+            var pack = dlc ? ClassicPackOf(map) : null;
+            var packId = pack == null ? null : pack == "rb" ? "reborn-beta" : "classic-" + pack;
+            if (packId != null && DlcOff(packId))
+            {
+                Toast("warn", map + " is on a map pack you don't have", "Install it in Maps & DLC, then join again.", 12000,
+                    new Dictionary<string, object> { ["label"] = "Install", ["cmd"] = "dlc", ["id"] = packId, ["on"] = true });
+                return;
+            }
+            if (!GameInstall.IsGameRoot(settings.GameRoot)) { PickFolder(); return; }
+            overlayJoinName = Clean(from);
+            overlayJoinAt = DateTime.UtcNow;
+            var where = new string((map ?? "").Where(c => char.IsLetterOrDigit(c) || c == ' ' || c == '(' || c == ')').ToArray());
+            var command = string.Format("join {0} {1} {2}|{3}{4}", port, dlc ? pack ?? "1" : "0", Clean(from), where,
+                IsIPv4(host) ? "|" + host : "");
+            try { File.WriteAllText(Path.Combine(GameInstall.Win64(settings.GameRoot), "revival-map-command.txt"), command); }
+            catch (IOException e) { Log.Write("join: " + e.Message); return; }
+            Log.Write("joining " + Clean(from) + " on port " + port);
+            if (!GameInstall.IsRunning()) await Play();
+        }
+
+        // Quick play: the server joins a game that fits, or orders this game to host one.
+        private async Task HostPublic(string role)
+        {
+            try
+            {
+                var r = await api.HostPublic(role, ClassicPacks());
+                var join = Json.Obj(r, "join");
+                if (join == null) return;    // a host order or an offer comes with the friends view
+                RememberBuild(join);
+                await JoinFriend((int)Json.Long(join, "port"), Json.Str(join, "hostName"), Json.Bool(join, "dlc"),
+                    MapName(Json.Str(join, "map")), Json.Str(join, "host"));
+            }
+            catch (ApiException e) { Toast("bad", "Quick play", Capital(e.Message) + "."); }
+        }
+
+        private string lobbyFollowed;
+
+        // The group lobby's game, followed once per session while the game runs.
+        private void ApplyLobby(Dictionary<string, object> f)
+        {
+            var lobby = Json.Obj(f, "lobby");
+            var follow = lobby == null ? null : Json.Obj(lobby, "follow");
+            if (follow == null || Json.Str(follow, "id") == lobbyFollowed || !GameInstall.IsRunning()) return;
+            lobbyFollowed = Json.Str(follow, "id");
+            Log.Write("group lobby: following " + Json.Str(lobby, "leader"));
+            JoinFriend((int)Json.Long(follow, "port"), Json.Str(follow, "hostName") ?? Json.Str(lobby, "leader"), Json.Bool(follow, "dlc"),
+                MapName(Json.Str(follow, "map")), Json.Str(follow, "host"));
+        }
 
         private async Task RefreshMaintenance()
         {
@@ -706,6 +858,7 @@ namespace EvreBex
                 ["messageSound"] = settings.MessageSound, ["voteSound"] = settings.VoteSound, ["voteNotify"] = settings.VoteNotify, ["soundVolume"] = settings.SoundVolume,
                 ["recentEmojis"] = settings.RecentEmojis ?? "", ["theme"] = settings.Theme ?? "red", ["dx11"] = settings.DirectX11, ["minimizeOnPlay"] = settings.MinimizeOnPlay, ["language"] = settings.Language ?? "auto" });
             State(new Dictionary<string, object> { ["view"] = "home", ["username"] = settings.Username, ["steamId"] = settings.SteamId, ["gameRoot"] = settings.GameRoot ?? "", ["discord"] = discordName ?? "" });
+            StartReports();
             SendCachedNotes();      // the saved notes first, before the network answers
             ShowIdleButton();
             updateTimer.Start();

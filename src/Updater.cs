@@ -41,7 +41,7 @@ namespace EvreBex
         }
 
         // Built as Program.Check builds them, so both share the settings' hash cache.
-        private static string PathOf(string root, string path) => Path.Combine(root, path.Replace('/', '\\'));
+        public static string PathOf(string root, string path) => Path.Combine(root, path.Replace('/', '\\'));
 
         private static string OriginalCopy(string path)
             => Path.Combine(Config.DataDir, "originals", Hash.Sha256(Encoding.UTF8.GetBytes(Path.GetFullPath(path).ToLowerInvariant())));
