@@ -267,10 +267,76 @@ namespace EvreBex
             return GameInstall.Presence(settings.GameRoot).TryGetValue("match", out match) && match == "1";
         }
 
-        private bool OverlayTakesInvites() { return false; }
+        // While the overlay is up over a running game, invites go to it instead of the game's
+        // command file.
+        private bool OverlayTakesInvites() { return overlay != null && overlay.GameStart != null && GameInstall.IsRunning(); }
 
+        // Friends who came online since the last view are told of in the overlay; the first view
+        // only records who is online.
+        private HashSet<string> overlayOnline;
         private void OverlayFriendsSeen(Dictionary<string, object> view)
         {
+            var online = new HashSet<string>(Json.Objs(view, "friends")
+                .Where(f => (Json.Str(f, "status") ?? "offline") != "offline").Select(f => Clean(Json.Str(f, "username"))));
+            var before = overlayOnline;
+            overlayOnline = online;
+            if (before == null || !settings.OverlayNotifyOnline || !OverlayTakesInvites()) return;
+            foreach (var name in online.Except(before)) overlay.Notify(name, "is online", null, false, 5, null, null);
+        }
+
+        // The overlay page's commands.
+        private async Task OverlayCommand(Dictionary<string, object> m)
+        {
+            try
+            {
+                var key = Json.Str(m, "key") ?? "";
+                switch (Json.Str(m, "cmd"))
+                {
+                    case "ready":
+                        break;
+                    case "join":
+                        await JoinFriendByName(Json.Str(m, "name"));
+                        break;
+                    case "invite":
+                        var name = Clean(Json.Str(m, "name"));
+                        overlayInvited[name] = DateTime.UtcNow;
+                        await FriendAction("invite", name);
+                        break;
+                    case "squad":
+                        await SquadAction(Json.Str(m, "action"), Json.Str(m, "name"));
+                        break;
+                    case "joinInvite":
+                        if (!overlayInvites.TryGetValue(key, out var invite)) break;
+                        overlayInvites.Remove(key);
+                        await JoinFriend((int)Json.Long(invite, "port"), Json.Str(invite, "from"), Json.Bool(invite, "dlc"),
+                            Json.Str(invite, "map"), Json.Str(invite, "host"));
+                        break;
+                    case "laterInvite":
+                    case "later":
+                        // The invite stays in the overlay's list for its ten minutes.
+                        break;
+                    case "setting":
+                        var setting = new string((Json.Str(m, "key") ?? "").Where(char.IsLetterOrDigit).ToArray());
+                        if (setting.Length == 0 || !double.TryParse(Json.Str(m, "value"), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)) break;
+                        overlaySet[setting] = new KeyValuePair<object, DateTime>(value, DateTime.UtcNow);
+                        File.WriteAllText(Path.Combine(OverlayWin64(), "revival-map-command.txt"),
+                            "setting " + setting + " " + value.ToString(CultureInfo.InvariantCulture));
+                        break;
+                    case "prefs":
+                        settings.OverlayNotifyOnline = Json.Bool(m, "notifyOnline");
+                        settings.OverlayNotifyInvites = Json.Bool(m, "notifyInvites");
+                        settings.OverlayTimer = Json.Bool(m, "timer");
+                        settings.OverlayRight = Json.Bool(m, "right");
+                        settings.OverlayFps = Json.Bool(m, "fps");
+                        settings.Save();
+                        break;
+                    case "close":
+                        overlay?.Close(false);
+                        return;
+                }
+                overlay?.Push(true);
+            }
+            catch (Exception e) { Log.Write("overlay: " + e); }
         }
 
         // The friend the overlay is joining, until he is joined or a minute has passed: his name, so the button says so

@@ -131,6 +131,8 @@ namespace EvreBex
                 SendAddressProof(false);
                 CheckWarnings();
                 UpdateDiscord();
+                // The overlay comes with the first game seen running.
+                if (overlay == null && GameInstall.IsRunning()) overlay = new Overlay(OverlayState, OverlayCommand);
                 overlay?.Push(false);
                 await Task.WhenAll(presence, pings, actions);
             };
