@@ -23,10 +23,13 @@ namespace EvreBex.Tests
         private readonly List<Dictionary<string, object>> messages = new List<Dictionary<string, object>>();
         private readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         private int taken;
+        private readonly bool ownHome;
 
-        public Launcher(string api = null, string home = null, params string[] args)
+        // With a server, the launcher is pointed at it; a home given is kept for a later start.
+        public Launcher(StandIn.Server server = null, string home = null, params string[] args)
         {
-            Home = home ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evrebex-" + Guid.NewGuid().ToString("N"))).FullName;
+            ownHome = home == null;
+            Home = home ?? NewHome();
             Bin = Path.Combine(Home, "bin");
             Directory.CreateDirectory(Bin);
             Port = FreePort();
@@ -36,7 +39,8 @@ namespace EvreBex.Tests
             info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["EVREBEX_WEBVIEW_PORT"] = Port.ToString();
-            info.EnvironmentVariables["EVREBEX_API"] = api ?? "http://127.0.0.1:" + FreePort();
+            info.EnvironmentVariables["EVREBEX_API"] = server?.BaseUrl ?? "http://127.0.0.1:" + FreePort();
+            if (server != null) info.EnvironmentVariables["EVREBEX_UPDATE_KEY"] = server.PublicKey;
             // Recording stand-ins for what the launcher opens on the desktop come first.
             info.EnvironmentVariables["PATH"] = Bin + ":" + Environment.GetEnvironmentVariable("PATH");
             Record("explorer.exe");
@@ -47,14 +51,47 @@ namespace EvreBex.Tests
             if (!SpinWait.SpinUntil(() => connected, 60000)) throw new TimeoutException("the launcher's page did not come up");
         }
 
-        // The launcher built beside the tests, under bin/<configuration>/net48 of the repository.
-        public static string Exe
+        public static string NewHome() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evrebex-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public static string Repo
         {
             get
             {
                 var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
                 while (!File.Exists(Path.Combine(dir.FullName, "EvreBex.csproj"))) dir = dir.Parent;
-                return Directory.GetFiles(Path.Combine(dir.FullName, "bin"), "EvreBex.exe", SearchOption.AllDirectories)
+                return dir.FullName;
+            }
+        }
+
+        // A stand-in game folder in a Steam library that the launcher finds through Steam's
+        // registry value (Mono keeps the registry under HOME); returns the game folder.
+        public static string SteamGame(string home)
+        {
+            var root = Path.Combine(home, "steam", "steamapps", "common", "Propnight");
+            Process.Start("bash", "\"" + Path.Combine(Repo, "stubs", "game", "make-folder") + "\" \"" + root + "\"").WaitForExit();
+            var key = Directory.CreateDirectory(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "valve", "steam")).FullName;
+            File.WriteAllText(Path.Combine(key, "values.xml"),
+                "<values>\n<value name=\"SteamPath\"\ntype=\"string\">" + Path.Combine(home, "steam") + "</value>\n</values>\n");
+            return root;
+        }
+
+        public static string Win64(string root) => Path.Combine(root, "Propnight", "Binaries", "Win64");
+
+        // Signs up through the page, as a new player does, and waits for home.
+        public void Register(string username, string password = "password1")
+        {
+            Post("ready");
+            Next(m => m.Str("view") == "auth");
+            Post(new Dictionary<string, object> { ["cmd"] = "register", ["username"] = username, ["password"] = password });
+            Next(m => m.Str("view") == "home");
+        }
+
+        // The launcher built beside the tests, under bin/<configuration>/net48 of the repository.
+        public static string Exe
+        {
+            get
+            {
+                return Directory.GetFiles(Path.Combine(Repo, "bin"), "EvreBex.exe", SearchOption.AllDirectories)
                     .OrderByDescending(File.GetLastWriteTimeUtc).First();
             }
         }
@@ -151,7 +188,7 @@ namespace EvreBex.Tests
             try { if (!Process.HasExited) Process.Kill(); } catch (Exception) { }
             Process.WaitForExit(10000);
             http.Dispose();
-            try { Directory.Delete(Home, true); } catch (Exception) { }
+            if (ownHome) try { Directory.Delete(Home, true); } catch (Exception) { }
         }
     }
 }
