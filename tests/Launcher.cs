@@ -51,6 +51,22 @@ namespace EvreBex.Tests
             if (!SpinWait.SpinUntil(() => connected, 60000)) throw new TimeoutException("the launcher's page did not come up");
         }
 
+        // The overlay's page, on the port after the main page's, once the overlay is up.
+        public Launcher Overlay() => new Launcher(this, Port + 1);
+
+        private readonly bool attached;
+
+        private Launcher(Launcher of, int port)
+        {
+            Home = of.Home;
+            Bin = of.Bin;
+            Port = port;
+            Process = of.Process;
+            attached = true;
+            new Thread(ReadEvents) { IsBackground = true }.Start();
+            if (!SpinWait.SpinUntil(() => connected, 60000)) throw new TimeoutException("no page on port " + port);
+        }
+
         public static string NewHome() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evrebex-" + Guid.NewGuid().ToString("N"))).FullName;
 
         public static string Repo
@@ -185,8 +201,11 @@ namespace EvreBex.Tests
 
         public void Dispose()
         {
-            try { if (!Process.HasExited) Process.Kill(); } catch (Exception) { }
-            Process.WaitForExit(10000);
+            if (!attached)
+            {
+                try { if (!Process.HasExited) Process.Kill(); } catch (Exception) { }
+                Process.WaitForExit(10000);
+            }
             http.Dispose();
             if (ownHome) try { Directory.Delete(Home, true); } catch (Exception) { }
         }
