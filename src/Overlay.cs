@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
 
 namespace EvreBex
 {
@@ -55,15 +54,7 @@ namespace EvreBex
 
         private async void LoadPage()
         {
-            try
-            {
-                var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Config.DataDir, "webview2"));
-                await web.EnsureCoreWebView2Async(env);
-                web.CoreWebView2.WebMessageReceived += async (s, e) => await command(Json.Parse(e.WebMessageAsJson));
-                using (var stream = typeof(Overlay).Assembly.GetManifestResourceStream("EvreBex.ui.overlay.html"))
-                using (var reader = new StreamReader(stream))
-                    web.CoreWebView2.NavigateToString(reader.ReadToEnd());
-            }
+            try { await ShellForm.ShowPage(web, "EvreBex.ui.overlay.html", command); }
             catch (Exception e) { Log.Write("overlay page: " + e.Message); }
         }
 

@@ -161,18 +161,21 @@ namespace EvreBex
             Load += async (s, e) => await LoadPage();
         }
 
-        // The page, once WebView2 is up; its messages go to HandleJson.
+        // A page of the exe's resources in a WebView2 control, once it is up; the page's messages
+        // go to handle. The overlay shows its page the same way.
+        internal static async Task ShowPage(Microsoft.Web.WebView2.WinForms.WebView2 view, string resource, Func<Dictionary<string, object>, Task> handle)
+        {
+            var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Config.DataDir, "webview2"));
+            await view.EnsureCoreWebView2Async(env);
+            view.CoreWebView2.WebMessageReceived += async (s, e) => await handle(Json.Parse(e.WebMessageAsJson));
+            using (var stream = typeof(ShellForm).Assembly.GetManifestResourceStream(resource))
+            using (var reader = new StreamReader(stream))
+                view.CoreWebView2.NavigateToString(reader.ReadToEnd());
+        }
+
         private async Task LoadPage()
         {
-            try
-            {
-                var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Config.DataDir, "webview2"));
-                await web.EnsureCoreWebView2Async(env);
-                web.CoreWebView2.WebMessageReceived += async (s, e) => await HandleJson(Json.Parse(e.WebMessageAsJson));
-                using (var stream = typeof(ShellForm).Assembly.GetManifestResourceStream("EvreBex.ui.index.html"))
-                using (var reader = new StreamReader(stream))
-                    web.CoreWebView2.NavigateToString(reader.ReadToEnd());
-            }
+            try { await ShowPage(web, "EvreBex.ui.index.html", HandleJson); }
             catch (Exception e)
             {
                 Log.Write("webview2: " + e);
