@@ -311,7 +311,7 @@ namespace EvreBex
                     Toast("info", Json.Str(inv, "from") + " invites you",
                         string.Format("{0} · {1}/5 players", MapName(Json.Str(ses, "map")), Json.Long(ses, "players")),
                         30000,
-                        new Dictionary<string, object> { { "label", "Join" }, { "cmd", "join" }, { "port", Json.Long(ses, "port") }, { "from", Json.Str(inv, "from") }, { "dlc", Json.Bool(ses, "dlc") }, { "map", MapName(Json.Str(ses, "map")) } });
+                        new Dictionary<string, object> { { "label", "Join" }, { "cmd", "join" }, { "port", Json.Long(ses, "port") }, { "from", Json.Str(inv, "from") }, { "dlc", Json.Bool(ses, "dlc") }, { "map", MapName(Json.Str(ses, "map")) }, { "host", Json.Str(ses, "host") } });
                     // The tray balloon appears only when the window is hidden or minimised and no
                     // game was launched from here.
                     if (!Visible || WindowState == FormWindowState.Minimized) if (!playing) tray.ShowBalloonTip(10000, Json.Str(inv, "from") + " invites you", "Open the launcher to join.", ToolTipIcon.Info);

@@ -39,6 +39,7 @@ namespace EvreBex
             settings.Save();
             api.Token = null;
             signedIn = false;
+            UpdateDiscord();      // signed out, no activity
             friendsLoop++;        // the running friends loop stops at its next turn
             friendsTimer.Stop();
             updateTimer.Stop();
