@@ -115,32 +115,9 @@ namespace EvreBex
         private static void OtherCrashes(ZipArchive zip, string win64)
         {
             var events = new System.Collections.Generic.List<string>();
-            // A failure reading the event log becomes a line in the report instead of stopping it.
-            try
-            {
-                // Only "Application Error" events with ID 1000 within Recent, in milliseconds.
-                // ReverseDirection gives newest first.
-                var query = new System.Diagnostics.Eventing.Reader.EventLogQuery("Application",
-                    System.Diagnostics.Eventing.Reader.PathType.LogName,
-                    "*[System[Provider[@Name='Application Error'] and (EventID=1000) and TimeCreated[timediff(@SystemTime) <= "
-                        + (long)Recent.TotalMilliseconds + "]]]") { ReverseDirection = true };
-                // At most 20 events are kept. Events for other programs are skipped and don't
-                // count toward the 20.
-                using (var reader = new System.Diagnostics.Eventing.Reader.EventLogReader(query))
-                    for (var ev = reader.ReadEvent(); ev != null && events.Count < 20; ev = reader.ReadEvent())
-                        using (ev)
-                        {
-                            var f = ev.Properties.Select(p => Convert.ToString(p.Value)).ToArray();
-                            // Fewer than 8 properties can't supply the fields read below.
-                            if (f.Length < 8 || !f[0].Equals("Propnight.exe", StringComparison.OrdinalIgnoreCase)) continue;
-                            string code = f[6];
-                            // A decimal code is shown as 8 hex digits, so 255 becomes 0x000000ff.
-                            // Anything else is kept as written.
-                            if (uint.TryParse(code, out uint c)) code = "0x" + c.ToString("x8");
-                            events.Add($"{ev.TimeCreated?.ToUniversalTime():yyyy-MM-dd HH:mm:ss} UTC  Propnight.exe closed: exception {code} in {f[3]} " +
-                                $"{f[4]}{" at offset " + f[7] + (f.Length > 10 ? " (" + f[10] + ")" : "")}");
-                        }
-            }
+            // A failure reading the event log becomes a line in the report instead of stopping it;
+            // so does a system without the event log's types (Mono), whose failure comes at this call.
+            try { AppErrors(events); }
             catch (Exception ex) { events.Add("Windows event log not read: " + ex.Message); }
 
             var dumps = new System.Collections.Generic.List<FileInfo>();
@@ -169,6 +146,36 @@ namespace EvreBex
                 w.Write(dumps.Count > 0 ? string.Join("\r\n", dumps.Select(f =>
                     $"{f.LastWriteTimeUtc:yyyy-MM-dd HH:mm:ss} UTC  {f.Length / (1024 * 1024)} MB  {f.FullName}")) + "\r\n" : "(none)\r\n");
             }
+        }
+
+        // Windows' "Application Error" records of the game, newest first.
+        private static void AppErrors(System.Collections.Generic.List<string> events)
+        {
+            // Only "Application Error" events with ID 1000 within Recent, in milliseconds.
+            // ReverseDirection gives newest first.
+            var query = new System.Diagnostics.Eventing.Reader.EventLogQuery("Application",
+                System.Diagnostics.Eventing.Reader.PathType.LogName,
+                "*[System[Provider[@Name='Application Error'] and (EventID=1000) and TimeCreated[timediff(@SystemTime) <= "
+                    + (long)Recent.TotalMilliseconds + "]]]") { ReverseDirection = true };
+            // At most 20 events are kept. Events for other programs are skipped and don't
+            // count toward the 20.
+            using (var reader = new System.Diagnostics.Eventing.Reader.EventLogReader(query))
+                for (var ev = reader.ReadEvent(); ev != null && events.Count < 20; ev = reader.ReadEvent())
+                    using (ev)
+                    {
+                        // A loop, not a lambda: a lambda's cached delegate would name EventProperty
+                        // in a class that every lambda of this file loads.
+                        var f = new System.Collections.Generic.List<string>();
+                        foreach (var p in ev.Properties) f.Add(Convert.ToString(p.Value));
+                        // Fewer than 8 properties can't supply the fields read below.
+                        if (f.Count < 8 || !f[0].Equals("Propnight.exe", StringComparison.OrdinalIgnoreCase)) continue;
+                        string code = f[6];
+                        // A decimal code is shown as 8 hex digits, so 255 becomes 0x000000ff.
+                        // Anything else is kept as written.
+                        if (uint.TryParse(code, out uint c)) code = "0x" + c.ToString("x8");
+                        events.Add($"{ev.TimeCreated?.ToUniversalTime():yyyy-MM-dd HH:mm:ss} UTC  Propnight.exe closed: exception {code} in {f[3]} " +
+                            $"{f[4]}{" at offset " + f[7] + (f.Count > 10 ? " (" + f[10] + ")" : "")}");
+                    }
         }
 
         // The log's tail, or the whole file when it's smaller.

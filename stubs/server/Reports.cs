@@ -38,7 +38,7 @@ namespace EvreBex.StandIn
                 var m = NewMessage(r, a);
                 b.Messages.Add(m);
                 b.Updated = State.BumpBugs();
-                var tickets = Tickets(a, "bug", b.Id, Json.Longs(r.Body, "clipSizes"));
+                var tickets = Tickets(a, "bug", b.Id, Json.Longs(r.Body, "clipSizes"), m.Id);
                 State.Changed();
                 return Ok("id", m.Id, "tickets", tickets);
             });
@@ -59,7 +59,7 @@ namespace EvreBex.StandIn
                 var m = NewMessage(r, a);
                 c.Messages.Add(m);
                 c.Updated = State.BumpBugs();
-                var tickets = Tickets(a, "cheat", c.Id, Json.Longs(r.Body, "clipSizes"));
+                var tickets = Tickets(a, "cheat", c.Id, Json.Longs(r.Body, "clipSizes"), m.Id);
                 State.Changed();
                 return Ok("id", m.Id, "tickets", tickets);
             });
@@ -91,8 +91,8 @@ namespace EvreBex.StandIn
             return images;
         }
 
-        // One upload ticket per announced clip, in order.
-        private List<object> Tickets(Account a, string kind, long reportId, IEnumerable<long> sizes)
+        // One upload ticket per announced clip, in order; a message's clips are listed on it.
+        private List<object> Tickets(Account a, string kind, long reportId, IEnumerable<long> sizes, long messageId = 0)
         {
             var list = new List<object>();
             var all = sizes.ToList();
@@ -100,7 +100,7 @@ namespace EvreBex.StandIn
             foreach (var size in all)
             {
                 if (size > MaxClip) throw new ApiError(413, "a clip is over 8 MB");
-                var t = new Ticket { Id = "ct" + State.RandomHex(12), Owner = a, Kind = kind, ReportId = reportId };
+                var t = new Ticket { Id = "ct" + State.RandomHex(12), Owner = a, Kind = kind, ReportId = reportId, MessageId = messageId };
                 State.Tickets[t.Id] = t;
                 list.Add(t.Id);
             }
@@ -170,12 +170,12 @@ namespace EvreBex.StandIn
             if (t.Kind == "bug")
             {
                 var b = State.Bugs.FirstOrDefault(x => x.Id == t.ReportId);
-                if (b != null) { b.Clips.Add(clip.Id); b.Updated = State.BumpBugs(); }
+                if (b != null) { (b.Messages.FirstOrDefault(m => m.Id == t.MessageId)?.Clips ?? b.Clips).Add(clip.Id); b.Updated = State.BumpBugs(); }
             }
             else if (t.Kind == "cheat")
             {
                 var c = State.CheatReports.FirstOrDefault(x => x.Id == t.ReportId);
-                if (c != null) { c.Clips.Add(clip.Id); c.Updated = State.BumpBugs(); }
+                if (c != null) { (c.Messages.FirstOrDefault(m => m.Id == t.MessageId)?.Clips ?? c.Clips).Add(clip.Id); c.Updated = State.BumpBugs(); }
             }
             else
             {

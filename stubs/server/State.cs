@@ -164,6 +164,7 @@ namespace EvreBex.StandIn
         public Account Owner;
         public string Kind;                       // "bug", "cheat", "match"
         public long ReportId;
+        public long MessageId;                    // a message's clip, else 0
         public long MaxSize = 8 * 1024 * 1024;
         public bool Used;
     }
