@@ -22,7 +22,8 @@ namespace EvreBex
             {
                 var steam = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string;
                 if (steam == null) return null;
-                steam = steam.Replace('/', '\\');
+                // Steam may store its path with forward slashes; the full path has this system's.
+                steam = Path.GetFullPath(steam);
                 var libraries = new List<string> { steam };
                 var vdf = Path.Combine(steam, "steamapps", "libraryfolders.vdf");
                 if (File.Exists(vdf))

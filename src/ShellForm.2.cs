@@ -499,8 +499,9 @@ namespace EvreBex
             catch (Exception e) { answer = "redeemfail The server did not answer: try again in a moment."; Log.Write("redeem: " + e.Message); }
             Log.Write("redeem " + code + ": " + answer.Split(' ')[0]);
             // This answer is appended as one line with line breaks flattened, so text already in
-            // the file stays. The join check above replaces the whole file instead.
-            try { File.AppendAllText(Path.Combine(GameInstall.Win64(settings.GameRoot), "revival-map-command.txt"), answer.Replace("\r", "").Replace("\n", " ") + "\n"); }
+            // the file stays; a newline before it ends a command written without one (the join
+            // check's). The join check above replaces the whole file instead.
+            try { File.AppendAllText(Path.Combine(GameInstall.Win64(settings.GameRoot), "revival-map-command.txt"), "\n" + answer.Replace("\r", "").Replace("\n", " ") + "\n"); }
             catch (IOException e) { Log.Write("redeem answer: " + e.Message); }
         }
 

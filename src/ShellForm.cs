@@ -252,6 +252,8 @@ namespace EvreBex
                 try
                 {
                     ticket = Json.Str(await api.ProofTicket(settings.GameBuild), "ticket");
+                    // An answer left by an earlier game is not this challenge's.
+                    File.Delete(Path.Combine(win64, "revival-proof-answer.json"));
                     File.WriteAllText(Path.Combine(win64, "revival-proof.txt"), Json.Str(await api.ProofChallenge(ticket), "challenge"));
                 }
                 catch (Exception e) { Log.Write("proof: " + e.Message); ticket = null; }

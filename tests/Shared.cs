@@ -14,6 +14,10 @@ namespace EvreBex.Tests
             s.Start();
             Environment.SetEnvironmentVariable("EVREBEX_API", s.BaseUrl);
             Environment.SetEnvironmentVariable("EVREBEX_UPDATE_KEY", s.PublicKey);
+            // The launcher's data folders, for what the rule tests make it write, are a temporary home's.
+            var home = Launcher.NewHome();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(home, ".config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(home, ".local", "share"));
             return s;
         }
     }
