@@ -11,7 +11,8 @@ namespace EvreBex
 {
     // The window over the running game: a borderless, topmost strip without a taskbar button,
     // with its own page (ui/overlay.html). Shift+F1 opens and closes its panel; between times it
-    // only comes up for a notification.
+    // only comes up for a notification, unless there is no hotkey: then it stays up, and its
+    // page opens the panel.
     internal class Overlay : Form
     {
         private const int WM_HOTKEY = 0x312, MOD_SHIFT = 4, VK_F1 = 0x70;
@@ -30,6 +31,7 @@ namespace EvreBex
         private readonly Func<Dictionary<string, object>, Task> command;
         private string lastSent;
         private DateTime notifyUntil;
+        private bool hotkey;
 
         public bool IsOpen { get; private set; }
 
@@ -47,8 +49,8 @@ namespace EvreBex
             page = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill };
             Controls.Add(page);
             CreateHandle();
-            // Without the hotkey the panel still opens from its own page.
-            try { RegisterHotKey(Handle, 1, MOD_SHIFT, VK_F1); } catch (Exception e) { Log.Write("overlay hotkey: " + e.Message); }
+            // Without the hotkey the overlay stays up over the game, and its panel opens from its page.
+            try { hotkey = RegisterHotKey(Handle, 1, MOD_SHIFT, VK_F1); } catch (Exception e) { Log.Write("overlay hotkey: " + e.Message); }
             LoadPage();
         }
 
@@ -82,7 +84,7 @@ namespace EvreBex
             catch (Exception) { GameStart = GameStart ?? DateTime.UtcNow; }
             foreach (var p in game) p.Dispose();
             if (GameStart == null) IsOpen = false;
-            var up = GameStart != null && (IsOpen || DateTime.UtcNow < notifyUntil);
+            var up = GameStart != null && (IsOpen || !hotkey || DateTime.UtcNow < notifyUntil);
             if (up && !Visible)
             {
                 var screen = Screen.PrimaryScreen.WorkingArea;
@@ -106,6 +108,13 @@ namespace EvreBex
             Send(new Dictionary<string, object> { ["type"] = "notify", ["title"] = title, ["text"] = text, ["detail"] = detail,
                 ["sound"] = sound, ["seconds"] = seconds, ["buttons"] = new[] { button, second }.Where(b => b != null).ToArray() });
             Push(false);
+        }
+
+        public void Open()
+        {
+            IsOpen = true;
+            Push(true);
+            Activate();
         }
 
         // Closes the panel; the overlay stays for the next notification.

@@ -330,6 +330,9 @@ namespace EvreBex
                         settings.OverlayFps = Json.Bool(m, "fps");
                         settings.Save();
                         break;
+                    case "open":
+                        overlay?.Open();
+                        return;
                     case "close":
                         overlay?.Close(false);
                         return;

@@ -51,6 +51,9 @@ namespace EvreBex.Tests
                             "{\"map\":\"Castle\",\"startedAt\":" + Seconds(started.AddSeconds(30)) + ",\"ranked\":true,\"won\":true,\"mmrBefore\":920,\"mmrAfter\":945}"
                         });
                         var o = OverlayOf(l);
+                        // Without the hotkey (no user32 here) the page opens the panel.
+                        o.Post("open");
+                        o.Next(m => m.Bool("open"));
                         o.Post(new Dictionary<string, object> { ["cmd"] = "prefs", ["notifyOnline"] = true, ["notifyInvites"] = true });
                         // The matches go to the server and leave the file; the one of this game still counts.
                         Assert.True(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(win64, "revival-matches.jsonl")), 30000));
