@@ -27,7 +27,9 @@ namespace EvreBex
         private const int MinStep = 100;   // the shortest frame delay, ms
         private const int MaxNames = 40;
         private const long MaxDownload = 8388608;   // 8 MB, bytes
-        private static readonly string FlagUrl = Config.Api + "/revival/social-img/flag/";
+        // EVREBEX_API replaces the pictures' host too, as it does Config.Api's.
+        private static readonly string Host = Environment.GetEnvironmentVariable("EVREBEX_API") ?? "https://api.revival-lobby.example";
+        private static readonly string FlagUrl = Host + "/revival/social-img/flag/";
 
         private readonly Api api;
         private readonly Func<String> win64;
@@ -379,7 +381,7 @@ namespace EvreBex
             }
         }
 
-        private static readonly Regex AvatarUrl = new Regex("^" + Regex.Escape(Config.Api) + @"/revival/(social-img/c\d{1,3}|profile-img/[0-9a-f]{24})\.(webp|gif)$");
+        private static readonly Regex AvatarUrl = new Regex("^" + Regex.Escape(Host) + @"/revival/(social-img/c\d{1,3}|profile-img/[0-9a-f]{24})\.(webp|gif)$");
         private static readonly TimeSpan UrlsKept = TimeSpan.FromMinutes(10);
         private static readonly Regex FlagCode = new Regex(@"^[a-z]{2}(-[a-z]{3})?$");
     }

@@ -151,7 +151,13 @@ namespace EvreBex
             tray = new NotifyIcon { Text = "EvreBex", Icon = Icon ?? System.Drawing.SystemIcons.Application, ContextMenuStrip = menu, Visible = true };
             tray.DoubleClick += (s, e) => ShowFromTray();
 
-            Activated += (s, e) => active = true;
+            Activated += (s, e) =>
+            {
+                active = true;
+                // The chat's messages are in view once the window is in front.
+                unseenInChat = 0;
+                Taskbar.SetCount(Handle, serverUnread);
+            };
             Deactivate += (s, e) => active = false;
             Resize += (s, e) =>
             {
