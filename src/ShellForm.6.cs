@@ -155,6 +155,7 @@ namespace EvreBex
             {
                 active = true;
                 // The chat's messages are in view once the window is in front.
+                if (unseenInChat == 0) return;
                 unseenInChat = 0;
                 Taskbar.SetCount(Handle, serverUnread);
             };
