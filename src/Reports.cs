@@ -68,13 +68,22 @@ namespace EvreBex
                     catch (ApiException e) when (e.Status == 400) { Log.Write($"record dropped: {e.Message}"); }
                     catch (Exception e) { left.Add(line); Log.Write("record kept for later: " + e.Message); }
                 }
-                // Lines appended while sending must not be lost.
-                var current = File.ReadAllLines(file, Encoding.UTF8);
-                // Relies on the game only appending: with 3 lines read and 5 now, the last 2 are
-                // new and kept.
-                left.AddRange(current.Skip(lines.Length));
-                if (left.Count == 0) File.Delete(file);
-                else File.WriteAllLines(file, left, Encoding.UTF8);
+                // Lines appended while sending must not be lost, and a file the game is writing
+                // now is waited for, so the records just sent are not left in it to go again.
+                for (;;)
+                {
+                    try
+                    {
+                        var current = File.ReadAllLines(file, Encoding.UTF8);
+                        // Relies on the game only appending: with 3 lines read and 5 now, the last
+                        // 2 are new and kept.
+                        var kept = left.Concat(current.Skip(lines.Length)).ToList();
+                        if (kept.Count == 0) File.Delete(file);
+                        else File.WriteAllLines(file, kept, Encoding.UTF8);
+                        break;
+                    }
+                    catch (IOException) when (File.Exists(file)) { await Task.Delay(200); }
+                }
             }
             catch (Exception e) { Log.Write("reports: " + e.Message); }
             finally { gate.Release(); }

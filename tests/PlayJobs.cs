@@ -271,8 +271,9 @@ int clock_gettime(clockid_t id, struct timespec *ts) { static int (*real)(clocki
             }
         }
 
-        // Through Reports.Flush: a failed post keeps its record, a 400 drops it, and lines the game
-        // appended while the records were being sent stay.
+        // Through Reports.Flush: a failed post keeps its record, a 400 drops it, lines the game
+        // appended while the records were being sent stay, and a file the game holds after the
+        // posts is waited for, not left with the posted records in it.
         [Fact]
         public async System.Threading.Tasks.Task Reports_FlushKeepsFailuresDropsRefusalsKeepsNewLines()
         {
@@ -289,11 +290,16 @@ int clock_gettime(clockid_t id, struct timespec *ts) { static int (*real)(clocki
             Assert.Equal(first, File.ReadAllLines(file));
             api.Token = server.State.TokenFor(name);
             System.Threading.Tasks.Task<int> flush;
+            // The game holds the file when the answers come back: the flush waits for it.
+            FileStream held;
             lock (server.State.Sync)
             {
                 flush = reports.Flush();
                 File.AppendAllLines(file, later);
+                held = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             }
+            Thread.Sleep(1000);
+            held.Dispose();
             Assert.Equal(1, await flush);
             Assert.Equal(later, File.ReadAllLines(file));
             lock (server.State.Sync) Assert.Equal(new[] { "bob" }, server.State.GameReports.Where(r => r.Str("by") == name).Select(r => r.Str("reported")).ToArray());
