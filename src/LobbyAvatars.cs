@@ -221,7 +221,7 @@ namespace EvreBex
                 }
             }
             Log.Write("lobby avatars: " + names.Count + " players, " + lines.ToString().Split('\n')
-                .Count(l => l.Length > 0 && l[0] != '*' && !l.Contains("\t-\t")) + " pictures, "
+                .Count(l => l.Length > 0 && l[0] != '*' && l[0] != '!' && !l.Contains("\t-\t")) + " pictures, "
                 + squads.Count() + " squads, " + flags + " flags");
         }
 
