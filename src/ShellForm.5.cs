@@ -111,9 +111,11 @@ namespace EvreBex
                     watcher.Created += (s, e) => written.TrySetResult(true);
                     watcher.Renamed += (s, e) => written.TrySetResult(true);
                     watcher.EnableRaisingEvents = true;
-                    var exited = Task.Run(() => game.WaitForExit());
+                    var exited = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    game.Exited += (s, e) => exited.TrySetResult(true);
+                    game.EnableRaisingEvents = true;
                     if (!File.Exists(answerPath))
-                        await Task.WhenAny(written.Task, exited, Task.Delay(TimeSpan.FromMinutes(8)));
+                        await Task.WhenAny(written.Task, exited.Task, Task.Delay(TimeSpan.FromMinutes(8)));
                 }
                 if (!File.Exists(answerPath))
                 {
