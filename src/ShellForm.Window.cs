@@ -345,10 +345,9 @@ namespace EvreBex
                         Taskbar.SetCount(Handle, serverUnread + unseenInChat);
                         break;
                     case "msgSound":
-                        var y = msg;
                         // Only the text "true" in any case counts as open; a missing value counts
                         // as closed.
-                        var open = string.Equals(Json.Str(y, "open"), "true", StringComparison.OrdinalIgnoreCase);
+                        var open = string.Equals(Json.Str(msg, "open"), "true", StringComparison.OrdinalIgnoreCase);
                         // The sound is skipped only when the chat is open and the window is active
                         // and not minimized, that is, when the message is already in view.
                         if (settings.MessageSound && !(open && active && WindowState != FormWindowState.Minimized))
@@ -367,8 +366,7 @@ namespace EvreBex
                         if (settings.VoteSound) PlaySound("vote", false);
                         break;
                     case "soundVolume":
-                        var sv = msg;
-                        if (int.TryParse(Json.Str(sv, "v"), out var soundVolumePct))
+                        if (int.TryParse(Json.Str(msg, "v"), out var soundVolumePct))
                         {
                             // Clamped to 0..100, so 150 is stored as 100 and -5 as 0. A
                             // non-numeric value changes nothing.
@@ -376,7 +374,7 @@ namespace EvreBex
                             settings.Save();
                             State(new Dictionary<string, object> { ["soundVolume"] = settings.SoundVolume });
                             // The test sound plays after the save, so it uses the new volume.
-                            if (Json.Bool(sv, "test")) PlaySound("message", true);
+                            if (Json.Bool(msg, "test")) PlaySound("message", true);
                         }
                         break;
                     case "voteNotify":
@@ -396,9 +394,8 @@ namespace EvreBex
                         State(new Dictionary<string, object> { ["voteNotify"] = settings.VoteNotify });
                         break;
                     case "theme":
-                        var tv = msg;
                         // Any theme not in Settings.Themes, or none at all, falls back to "red".
-                        settings.Theme = Settings.Themes.Contains(Json.Str(tv, "v")) ? Json.Str(tv, "v") : "red";
+                        settings.Theme = Settings.Themes.Contains(Json.Str(msg, "v")) ? Json.Str(msg, "v") : "red";
                         settings.Save();
                         Overlay.SetTheme(settings.Theme);
                         // The overlay may not exist; the theme is still kept for when it does.
@@ -464,30 +461,21 @@ namespace EvreBex
                         else serversTimer.Stop();
                         break;
                     case "friend":
-                        {
-                            var fx = msg;
-                            await FriendAction(Json.Str(fx, "action"), Json.Str(fx, "username"), Json.Str(fx, "code"));
-                        }
+                        await FriendAction(Json.Str(msg, "action"), Json.Str(msg, "username"), Json.Str(msg, "code"));
                         break;
                     case "hostPublic":
                         await HostPublic(Json.Str(msg, "role"));
                         break;
                     case "join":
-                        {
-                            var jx = msg;
-                            await JoinFriend((int)Json.Long(jx, "port"), Json.Str(jx, "from"),
-                                Json.Bool(jx, "dlc"), Json.Str(jx, "map"), Json.Str(jx, "host"));
-                        }
+                        await JoinFriend((int)Json.Long(msg, "port"), Json.Str(msg, "from"),
+                            Json.Bool(msg, "dlc"), Json.Str(msg, "map"), Json.Str(msg, "host"));
                         break;
                     case "pageError":
                         // A script error on the page, otherwise invisible.
                         Log.Write("page error: " + Json.Str(msg, "message"));
                         break;
                     case "dlc":
-                        {
-                            var dx = msg;
-                            await SetDlc(Json.Str(dx, "id"), Json.Bool(dx, "on"));
-                        }
+                        await SetDlc(Json.Str(msg, "id"), Json.Bool(msg, "on"));
                         break;
                     case "dlcAll":
                         // Queues every manifest DLC not yet switched on. With no manifest loaded,
@@ -589,10 +577,7 @@ namespace EvreBex
                         await ConfirmEmail(Json.Str(msg, "code"));
                         break;
                     case "setPassword":
-                        {
-                            var px = msg;
-                            await SetPassword(Json.Str(px, "current"), Json.Str(px, "password"));
-                        }
+                        await SetPassword(Json.Str(msg, "current"), Json.Str(msg, "password"));
                         break;
                     case "setUsername":
                         await SetUsername(Json.Str(msg, "username"));
@@ -601,12 +586,9 @@ namespace EvreBex
                         await MaxProgress();
                         break;
                     case "bug":
-                        {
-                            var bx = msg;
-                            await SendBug(Json.Str(bx, "category"), Json.Str(bx, "text"),
-                                Json.Bool(bx, "logs"), Json.Strs(bx, "images").ToList(),
-                                Json.Str(bx, "ref"), Json.Str(bx, "tag"));
-                        }
+                        await SendBug(Json.Str(msg, "category"), Json.Str(msg, "text"),
+                            Json.Bool(msg, "logs"), Json.Strs(msg, "images").ToList(),
+                            Json.Str(msg, "ref"), Json.Str(msg, "tag"));
                         break;
                     case "openBugs":
                         // The flag is set before loading, so the reports load knows the view is
@@ -619,11 +601,8 @@ namespace EvreBex
                         bugsOpen = false;
                         break;
                     case "bugMessage":
-                        {
-                            var mx = msg;
-                            await SendBugMessage(Json.Long(mx, "id"), Json.Str(mx, "text"),
-                                Json.Bool(mx, "logs"), Json.Strs(mx, "images").ToList());
-                        }
+                        await SendBugMessage(Json.Long(msg, "id"), Json.Str(msg, "text"),
+                            Json.Bool(msg, "logs"), Json.Strs(msg, "images").ToList());
                         break;
                     case "openCheats":
                         cheatsOpen = true;
@@ -665,11 +644,8 @@ namespace EvreBex
                         await ViewLogs(Json.Long(msg, "id"), Json.Long(msg, "event"));
                         break;
                     case "cheatMessage":
-                        {
-                            var cx = msg;
-                            await SendCheatMessage(Json.Long(cx, "id"), Json.Str(cx, "text"),
-                                Json.Strs(cx, "images").ToList());
-                        }
+                        await SendCheatMessage(Json.Long(msg, "id"), Json.Str(msg, "text"),
+                            Json.Strs(msg, "images").ToList());
                         break;
                     case "pickMsgClip":
                         PickClip("msg");
