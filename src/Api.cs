@@ -34,7 +34,7 @@ namespace EvreBex
 
         static Api()
         {
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); // TLS 1.2 + 1.3
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
             // allow several requests at once (default is 2)
             ServicePointManager.DefaultConnectionLimit = 16;

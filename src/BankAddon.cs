@@ -31,12 +31,12 @@ namespace EvreBex
         private static (byte[] head, List<Entry> samples, byte[] strings) ParseFsb(byte[] b, int at)
         {
             uint version = BitConverter.ToUInt32(b, at + 4);
-            int count = BitConverter.ToInt32(b, at + 8), cb = BitConverter.ToInt32(b, at + 12),
-                dataSize = BitConverter.ToInt32(b, at + 16), totalSize = BitConverter.ToInt32(b, at + 20);
+            int count = BitConverter.ToInt32(b, at + 8), sampleHeadersSize = BitConverter.ToInt32(b, at + 12),
+                stringsSize = BitConverter.ToInt32(b, at + 16), audioSize = BitConverter.ToInt32(b, at + 20);
             // A version 1 FSB header is 60 bytes; any other version is read as 64.
-            int header = version == 1 ? 60 : 64;
-            var header0 = Sub(b, at, header);
-            int records = at + header, pos = records;
+            int headerSize = version == 1 ? 60 : 64;
+            var head = Sub(b, at, headerSize);
+            int pos = at + headerSize;
             var samples = new List<Entry>();
             var offsets = new List<long>();
             for (int i = 0; i < count; i++)
@@ -53,15 +53,15 @@ namespace EvreBex
             }
             // Audio starts after the header, the sample headers (size at +12) and the block whose
             // size is at +16.
-            long data0 = at + header + cb + dataSize;
+            long audioStart = at + headerSize + sampleHeadersSize + stringsSize;
             for (int i = 0; i < count; i++)
             {
                 // Each sample runs to the next one's offset. The last runs to the size read at
                 // +20, which is relative to the audio start.
-                long s = data0 + offsets[i], e = data0 + (i + 1 < count ? offsets[i + 1] : totalSize);
+                long s = audioStart + offsets[i], e = audioStart + (i + 1 < count ? offsets[i + 1] : audioSize);
                 samples[i].Data = Sub(b, (int)s, (int)(e - s));
             }
-            return (header0, samples, Sub(b, at + header + cb, dataSize));
+            return (head, samples, Sub(b, at + headerSize + sampleHeadersSize, stringsSize));
         }
 
         private static byte[] Sub(byte[] b, int at, int len) { var r = new byte[len]; Buffer.BlockCopy(b, at, r, 0, len); return r; }

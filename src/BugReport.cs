@@ -47,13 +47,13 @@ namespace EvreBex
                         Add(zip, "UE4SS.log", Path.Combine(win64, "UE4SS.log"), tail);
                         Add(zip, "UE4SS-previous.log", Path.Combine(win64, "UE4SS-previous.log"), tail);
                         // The game's Saved folder: under local appdata, or beside the install.
-                        string[] gDirs =
+                        string[] savedDirs =
                         {
                             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Propnight", "Saved"),
                             Path.GetFullPath(Path.Combine(win64, @"..\..\Saved"))
                         };
                         // When both folders have a log, the most recently written one is used.
-                        var found = gDirs.Where(p => File.Exists(Path.Combine(p, "Logs", "Propnight.log")))
+                        var found = savedDirs.Where(p => File.Exists(Path.Combine(p, "Logs", "Propnight.log")))
                                          .OrderByDescending(p => File.GetLastWriteTimeUtc(Path.Combine(p, "Logs", "Propnight.log")))
                                          .FirstOrDefault();
                         if (found != null)
@@ -61,13 +61,13 @@ namespace EvreBex
                         else
                         {
                             // Say where we looked.
-                            foreach (var p in gDirs) if (Directory.Exists(p)) found = found ?? p;
+                            foreach (var p in savedDirs) if (Directory.Exists(p)) found = found ?? p;
                             // Falls back to the first folder that exists, else the local appdata
                             // one, so the Crashes lookup below always has a path.
-                            found = found ?? gDirs[0];
+                            found = found ?? savedDirs[0];
                             using (var w = new StreamWriter(zip.CreateEntry("Propnight.log-missing.txt").Open()))
                                 w.Write("The game's log (Propnight.log) was not found. Looked in:\r\n"
-                                    + string.Join("\r\n", gDirs.Select(p => Path.Combine(p, "Logs")
+                                    + string.Join("\r\n", savedDirs.Select(p => Path.Combine(p, "Logs")
                                         + (Directory.Exists(Path.Combine(p, "Logs")) ? " (folder exists)" : " (no folder)"))) + "\r\n");
                         }
 
@@ -165,16 +165,16 @@ namespace EvreBex
                     {
                         // A loop, not a lambda: a lambda's cached delegate would name EventProperty
                         // in a class that every lambda of this file loads.
-                        var f = new System.Collections.Generic.List<string>();
-                        foreach (var p in ev.Properties) f.Add(Convert.ToString(p.Value));
+                        var fields = new System.Collections.Generic.List<string>();
+                        foreach (var p in ev.Properties) fields.Add(Convert.ToString(p.Value));
                         // Fewer than 8 properties can't supply the fields read below.
-                        if (f.Count < 8 || !f[0].Equals("Propnight.exe", StringComparison.OrdinalIgnoreCase)) continue;
-                        string code = f[6];
+                        if (fields.Count < 8 || !fields[0].Equals("Propnight.exe", StringComparison.OrdinalIgnoreCase)) continue;
+                        string code = fields[6];
                         // A decimal code is shown as 8 hex digits, so 255 becomes 0x000000ff.
                         // Anything else is kept as written.
                         if (uint.TryParse(code, out uint c)) code = "0x" + c.ToString("x8");
-                        events.Add($"{ev.TimeCreated?.ToUniversalTime():yyyy-MM-dd HH:mm:ss} UTC  Propnight.exe closed: exception {code} in {f[3]} " +
-                            $"{f[4]}{" at offset " + f[7] + (f.Count > 10 ? " (" + f[10] + ")" : "")}");
+                        events.Add($"{ev.TimeCreated?.ToUniversalTime():yyyy-MM-dd HH:mm:ss} UTC  Propnight.exe closed: exception {code} in {fields[3]} " +
+                            $"{fields[4]}{" at offset " + fields[7] + (fields.Count > 10 ? " (" + fields[10] + ")" : "")}");
                     }
         }
 

@@ -115,10 +115,10 @@ namespace EvreBex
             {
                 // The server not being there must not strip a player's
                 // picture - what is still fresh goes out.
-                if (names.Any(me =>
+                if (names.Any(name =>
                 {
-                    ValueTuple<string, DateTime> ms;
-                    return !urls.TryGetValue(me.ToLowerInvariant(), out ms) || DateTime.UtcNow - ms.Item2 > UrlsKept;
+                    ValueTuple<string, DateTime> known;
+                    return !urls.TryGetValue(name.ToLowerInvariant(), out known) || DateTime.UtcNow - known.Item2 > UrlsKept;
                 }))
                     throw;
                 Log.Write("lobby avatars: " + e.Message + " (kept pictures used)");
@@ -239,19 +239,19 @@ namespace EvreBex
             ValueTuple<int, int> got;
             // Frames made in this run are not read from disk again.
             if (made.TryGetValue(key, out got)) return got;
-            string gone = Path.Combine(folder, key + ".txt");
+            string countFile = Path.Combine(folder, key + ".txt");
             // Both the count file and the first frame must be there, and the count must lie in
             // 1..MaxFrames, or the picture is made again.
-            if (File.Exists(gone) && File.Exists(Path.Combine(folder, key + "_0.png")))
+            if (File.Exists(countFile) && File.Exists(Path.Combine(folder, key + "_0.png")))
             {
-                string[] parts = File.ReadAllText(gone).Trim().Split(' ');
+                string[] parts = File.ReadAllText(countFile).Trim().Split(' ');
                 int n, step;
                 if (parts.Length == 2 && int.TryParse(parts[0], out n) && int.TryParse(parts[1], out step)
                     && n >= 1 && n <= MaxFrames)
                 {
                     // CleanUp goes by this file's write time, so each use pushes removal back
                     // another 30 days.
-                    File.SetLastWriteTimeUtc(gone, DateTime.UtcNow);
+                    File.SetLastWriteTimeUtc(countFile, DateTime.UtcNow);
                     return made[key] = new ValueTuple<int, int>(n, step);
                 }
             }
@@ -260,7 +260,7 @@ namespace EvreBex
             byte[] data = await Download(gif ? url
                 : System.Text.RegularExpressions.Regex.Replace(url, "\\.(webp|gif)$", ".png")).ConfigureAwait(false);
             ValueTuple<int, int> cut = Make(data, gif, folder, key);
-            File.WriteAllText(gone, cut.Item1 + " " + cut.Item2);
+            File.WriteAllText(countFile, cut.Item1 + " " + cut.Item2);
             return made[key] = cut;
         }
 
@@ -295,7 +295,7 @@ namespace EvreBex
                 // The step is the total run time over 30 frames, rounded up, but never under
                 // MinStep. For example, 45 frames of 40 ms make 1800 ms, and 1800 / 30 = 60 is
                 // raised to 100, giving 18 frames 100 ms apart.
-                int step = Math.Max(MinStep, (int)Math.Ceiling(total / 30d));
+                int step = Math.Max(MinStep, (int)Math.Ceiling(total / (double)MaxFrames));
                 int frames = Math.Max(1, Math.Min(MaxFrames, (int)Math.Round((double)total / step)));
                 for (int p = 0; p < frames; p++)
                 {

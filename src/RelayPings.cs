@@ -33,8 +33,7 @@ namespace EvreBex
                 var ip = IPAddress.TryParse(r.Host, out var a) ? a
                          : Dns.GetHostAddresses(r.Host).FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork);
                 if (ip == null) return null;
-                var udp = Udp(ip, r.Port);
-                return udp ?? Icmp(ip);
+                return Udp(ip, r.Port) ?? Icmp(ip);
             }
             catch (Exception e) { Log.Write("ping " + r.Id + ": " + e.Message); return null; }
         }

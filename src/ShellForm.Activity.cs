@@ -103,30 +103,30 @@ namespace EvreBex
             var buttons = new List<object>();
             Action claim = () => { if (avatar != null) { assets["small_image"] = avatar; assets["small_text"] = myName; } };
 
-            string hide = null;
+            string key = null;
             // Your own game wins over a group, and a hidden card shows neither.
             var group = hiddenCard || own != null ? null : discordGroup;
-            int mine5 = lastFriendsView != null && Json.Obj(lastFriendsView, "squad") != null
+            int squadSize = lastFriendsView != null && Json.Obj(lastFriendsView, "squad") != null
                       ? Json.Objs(Json.Obj(lastFriendsView, "squad"), "members").Count() : 0;
             if (hiddenCard)
             {
-                rpc["details"] = "Playing EvreBex"; buttons.Add(logoButton); hide = "hidden";
+                rpc["details"] = "Playing EvreBex"; buttons.Add(logoButton); key = "hidden";
             }
             else if (group != null)
             {
                 var want = new List<string>();
                 if (Json.Bool(group, "killer")) want.Add("a killer");
                 int survivors = (int)Json.Long(group, "survivors");
-                if (survivors > 0) want.Add(survivors == 1 ? "1 survivor" : "" + survivors + " survivors");
+                if (survivors > 0) want.Add(survivors == 1 ? "1 survivor" : survivors + " survivors");
                 rpc["details"] = "Looking for " + string.Join(" and ", want);
                 rpc["state"] = (Json.Str(group, "mode") == "ranked" ? "Ranked" : "Unranked") + " · in a group";
                 // The party id is prefixed with "group-" so it cannot match a game session id. The
                 // member count is clamped to 1..5: 0 members shows 1/5 and 7 shows 5/5.
-                rpc["party"] = new Dictionary<string, object> { { "id", "group-" + Json.Str(group, "id") }, { "size", new int[] { Math.Max(1, Math.Min(5, mine5)), 5 } } };
+                rpc["party"] = new Dictionary<string, object> { { "id", "group-" + Json.Str(group, "id") }, { "size", new int[] { Math.Max(1, Math.Min(5, squadSize)), 5 } } };
                 claim();
                 buttons.Add(RpcButton("Join the group", "https://launcher-site.example/group/" + Json.Str(group, "id")));
                 buttons.Add(profileButton ?? logoButton);
-                hide = "group:" + Json.Str(group, "id");
+                key = "group:" + Json.Str(group, "id");
             }
             else if (own == null)
             {
@@ -142,7 +142,7 @@ namespace EvreBex
                 claim();
                 if (profileButton != null) buttons.Add(profileButton);
                 buttons.Add(logoButton);
-                hide = live ? "menu" : "launcher";
+                key = live ? "menu" : "launcher";
             }
             else
             {
@@ -167,7 +167,7 @@ namespace EvreBex
                     buttons.Add(RpcButton("Join the game", "https://launcher-site.example/join/" + Json.Str(own, "id")));
                 if (profileButton != null) buttons.Add(profileButton);
                 buttons.Add(logoButton);                 // the site, always the last button
-                hide = "game:" + Json.Str(own, "id") + ":" + (match ? "match" : "lobby");
+                key = "game:" + Json.Str(own, "id") + ":" + (match ? "match" : "lobby");
             }
 
             // Discord rich presence accepts at most two buttons, so the order they were added
@@ -177,7 +177,7 @@ namespace EvreBex
             // The start time resets only when the kind of activity changes, for example from
             // "game:abc:lobby" to "game:abc:match". Later refreshes of the same activity keep the
             // elapsed timer running.
-            if (hide != activityKey) { activityKey = hide; activitySince = DateTime.UtcNow; }
+            if (key != activityKey) { activityKey = key; activitySince = DateTime.UtcNow; }
             // Converts to Unix seconds. activitySince is UTC, so subtracting the 1970 epoch gives
             // seconds since the epoch.
             rpc["timestamps"] = new Dictionary<string, object> { { "start", (long)(activitySince - new DateTime(1970, 1, 1)).TotalSeconds } };
@@ -199,10 +199,10 @@ namespace EvreBex
             CheckPatchNotes(f);
             CheckWarnings();
 
-            var ss = string.Join(",", Json.Objs(f, "friends").Select(p => Json.Str(p, "username") + ":" + Json.Str(p, "status")))
+            var summary = string.Join(",", Json.Objs(f, "friends").Select(p => Json.Str(p, "username") + ":" + Json.Str(p, "status")))
                    + " | in " + string.Join(",", Json.Strs(f, "incoming")) + " | out " + string.Join(",", Json.Strs(f, "outgoing"));
             // The friends summary is logged only when it changes, not on every poll.
-            if (ss != lastFriendsKey) { Log.Write("friends: " + ss); lastFriendsKey = ss; }
+            if (summary != lastFriendsKey) { Log.Write("friends: " + summary); lastFriendsKey = summary; }
             var you = Json.Obj(f, "you");
             WriteGameVisibility(you != null ? Json.Obj(you, "session") : null);
             overlayFriends = Json.Objs(f, "friends").ToList();

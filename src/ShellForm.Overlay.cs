@@ -379,13 +379,13 @@ namespace EvreBex
             foreach (var f in ((v == null ? null : Json.Objs(v, "friends")) ?? Enumerable.Empty<Dictionary<string, object>>()))
                 if (Json.Str(f, "username") != null && Json.Str(f, "avatar") != null) avatars[Json.Str(f, "username").ToLowerInvariant()] = Json.Str(f, "avatar");
             // The player's name is the squad's "you", else the saved username.
-            string and = squad != null ? Json.Str(squad, "you") : null; if (and == null) and = settings.Username; string you0 = and;
-            if (you0 != null && you != null && Json.Str(you, "avatar") != null) avatars[you0.ToLowerInvariant()] = Json.Str(you, "avatar");
+            string youName = (squad != null ? Json.Str(squad, "you") : null) ?? settings.Username;
+            if (youName != null && you != null && Json.Str(you, "avatar") != null) avatars[youName.ToLowerInvariant()] = Json.Str(you, "avatar");
             
             var start = overlay.GameStart;
             // Only https avatar URLs are passed on. Game invites are kept for 10 minutes and
             // "invited" marks for 3 s. sessionStart is in milliseconds since the Unix epoch.
-            var st = new Dictionary<string, object> { { "you", you0 }, { "friends", friends }, { "avatars", avatars.Where(kv => kv.Value.StartsWith("https://", StringComparison.Ordinal)).ToDictionary(kv => kv.Key, kv => (object)kv.Value) },
+            var st = new Dictionary<string, object> { { "you", youName }, { "friends", friends }, { "avatars", avatars.Where(kv => kv.Value.StartsWith("https://", StringComparison.Ordinal)).ToDictionary(kv => kv.Key, kv => (object)kv.Value) },
                 { "squad", ((squad == null ? null : Json.Objs(squad, "members")) ?? Enumerable.Empty<Dictionary<string, object>>()).Select(m => (object)new Dictionary<string, object> { { "name", Json.Str(m, "username") }, { "leader", Json.Bool(m, "leader") }, { "online", Json.Bool(m, "online") } }).ToList() },
                 { "squadInvites", ((squad == null ? null : Json.Objs(squad, "invites")) ?? Enumerable.Empty<Dictionary<string, object>>()).Select(i => Clean(Json.Str(i, "from"))).Distinct().Cast<object>().ToList() },
                 { "gameInvites", overlayInvites.Where(kv => DateTime.UtcNow - (DateTime)kv.Value["at"] < TimeSpan.FromMinutes(10)).Select(kv => (object)new Dictionary<string, object> { { "key", kv.Key }, { "from", kv.Value["from"] }, { "map", kv.Value["map"] }, { "players", kv.Value["players"] } }).ToList() },

@@ -77,14 +77,14 @@ namespace EvreBex
             });
         }
 
-        private static double Fraction(string k, Dictionary<string, object> m)
+        private static double Fraction(string key, Dictionary<string, object> m)
         {
-            double b;
+            double value;
             // Invariant culture keeps "0.25" parsing the same in every locale. Unparsable input
             // gives 0.5, and other values are clamped, so "1.7" gives 1 and "-2" gives 0.
-            if (!double.TryParse(Json.Str(m, k), NumberStyles.Float, CultureInfo.InvariantCulture, out b))
+            if (!double.TryParse(Json.Str(m, key), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 return 0.5;
-            return Math.Max(0d, Math.Min(1d, b));
+            return Math.Max(0d, Math.Min(1d, value));
         }
 
         private void ShowUpdating(string text, double f)
@@ -102,7 +102,6 @@ namespace EvreBex
             try
             {
                 var written = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                List<string> c;
                 // The watcher starts before the existence check, so a file created between the
                 // check and the wait still completes the wait. The wait ends on create or rename,
                 // game exit, or eight minutes, whichever comes first.
@@ -139,14 +138,14 @@ namespace EvreBex
                 }
                 var r = await api.ProofAnswer(ticket, answer);
                 // A null reply or a missing "want" list both mean nothing more was asked.
-                c = (r == null ? null : Json.Strs(r, "want")?.ToList()) ?? new List<string>();
-                if (c.Count == 0)
+                var want = (r == null ? null : Json.Strs(r, "want")?.ToList()) ?? new List<string>();
+                if (want.Count == 0)
                 {
                     Log.Write("proof: answer sent");
                     return;
                 }
                 var files = new Dictionary<string, object>();
-                foreach (var f in c.Take(5))
+                foreach (var f in want.Take(5))
                 {
                     // At most five requested paths are considered, and only .lua files under the
                     // mods folder with no ".." in them are read.

@@ -326,8 +326,7 @@ internal partial class ShellForm : Form {
         try {
             // Thrown as an ApiException so the page shows the message as is.
             if (reportClip == null || !File.Exists(reportClip)) throw new ApiException(400, "the clip is gone: pick it again");
-            var file = reportClip;
-            await api.UploadClip(Json.Str(m, "ticket"), file, "/revival/match/report/clip");
+            await api.UploadClip(Json.Str(m, "ticket"), reportClip, "/revival/match/report/clip");
             // Cleared only after a successful upload, so a failed one can be retried with the same
             // clip.
             reportClip = null;

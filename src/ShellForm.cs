@@ -868,8 +868,7 @@ namespace EvreBex
             friendsTimer.Start();
             RefreshFriends();
             // FriendsLoop receives the new friendsLoop number.
-            int generation = ++friendsLoop;
-            FriendsLoop(generation);
+            FriendsLoop(++friendsLoop);
             HandleLink();        // a link waiting on the command line takes effect now
             var discordRefresh = RefreshDiscord();
             await RefreshMaintenance();
