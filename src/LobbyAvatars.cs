@@ -146,16 +146,16 @@ namespace EvreBex
                 string url = urls.TryGetValue(name.ToLowerInvariant(), out ValueTuple<string, DateTime> u)
                     ? u.Item1 : null;
                 string key = url == null ? null : KeyOf(url);
-                ValueTuple<int, int> made = new ValueTuple<int, int>(0, 0);   // frames, step
+                ValueTuple<int, int> cut = new ValueTuple<int, int>(0, 0);   // frames, step
                 if (key != null)
                 {
-                    try { made = await Picture(folder, key, url).ConfigureAwait(false); }
-                    catch (Exception e) { Log.Write("lobby avatar of " + name + ": " + e.Message); made = new ValueTuple<int, int>(0, 0); }
+                    try { cut = await Picture(folder, key, url).ConfigureAwait(false); }
+                    catch (Exception e) { Log.Write("lobby avatar of " + name + ": " + e.Message); cut = new ValueTuple<int, int>(0, 0); }
                 }
                 // Each index line is the name, the key (or "-" when there are no frames), the
                 // frame count and the step in ms, separated by tabs.
-                lines.Append(name.ToLowerInvariant()).Append('\t').Append(made.Item1 > 0 ? key : "-").Append('\t')
-                     .Append(made.Item1).Append('\t').Append(made.Item2).Append('\n');
+                lines.Append(name.ToLowerInvariant()).Append('\t').Append(cut.Item1 > 0 ? key : "-").Append('\t')
+                     .Append(cut.Item1).Append('\t').Append(cut.Item2).Append('\n');
             }
 
             var asked = new HashSet<string>(names.Select(n => n.ToLowerInvariant()));

@@ -26,7 +26,7 @@ namespace EvreBex
         public bool DlcOn(string id)
         {
             // A missing or non-bool entry counts as off.
-            object v; return Dlc.TryGetValue(id, out v) && v is bool && (bool)v;
+            return Dlc.TryGetValue(id, out var v) && v is bool on && on;
         }
 
         public string GameRoot;
