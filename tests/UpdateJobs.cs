@@ -375,6 +375,7 @@ namespace EvreBex.Tests
                         var first = notes(l);
                         Assert.Equal("2.0", first.Objs("releases").First().Str("version"));
                         Assert.True(first.Bool("unseen"));
+                        Assert.True(SpinWait.SpinUntil(() => l.Settings().Str("NotesSeen") == "2.0", 20000));
                     }
                     server.State.SetPatchNotes(new List<Dictionary<string, object>> { note("2.1"), note("2.0") });
                     using (var l = new Launcher(server, home))
@@ -386,7 +387,7 @@ namespace EvreBex.Tests
                         var fresh = notes(l);
                         Assert.Equal(new[] { "2.1", "2.0" }, fresh.Objs("releases").Select(n => n.Str("version")));
                         Assert.True(fresh.Bool("unseen"));
-                        Assert.Equal("2.1", l.Settings().Str("NotesSeen"));
+                        Assert.True(SpinWait.SpinUntil(() => l.Settings().Str("NotesSeen") == "2.1", 20000));
                     }
                 }
             }
